@@ -1,5 +1,5 @@
 using System.Collections;
-using System.ExceptionServices;
+using System.Runtime.ExceptionServices;
 using System.Reflection;
 using HarmonyLib;
 using StardewModdingAPI;

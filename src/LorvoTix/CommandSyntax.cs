@@ -374,7 +374,7 @@ internal static IEnumerable<string> ExpandPlayers (string path, IEnumerable<stri
 			&& completion[(tokenStart + 1)..].StartsWith(input[tokenStart..], StringComparison.OrdinalIgnoreCase);
 	}
 
-	internal static (string Prefix, string[] Candidates) GetDisplayCandidates (string root, string requestPrefix, IEnumerable<string> candidates) {
+	internal static (string ParentPath, string[] Labels) GetDisplayCandidates (string root, string requestPrefix, IEnumerable<string> candidates) {
 		// When the request is exactly the root, labels start after the root and the space that
 		// follows it.
 		int tokenStart = requestPrefix.Equals(root, StringComparison.OrdinalIgnoreCase) ? root.Length + 1 : requestPrefix.LastIndexOfAny(new[] { ' ', '\t' }) + 1;

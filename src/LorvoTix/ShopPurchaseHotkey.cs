@@ -209,3 +209,9 @@ internal sealed class ShopPurchaseConfig {
 	public int BindingVersion { get; set; }
 	public KeybindList BuyUpTo100 { get; set; } = KeybindList.Parse("LeftShift + LeftControl + LeftAlt");
 }
+
+/// <summary>The config-menu API members this mod calls, as the config-menu mod declares them.</summary>
+public interface IShopPurchaseConfigMenuApi {
+	void Register(IManifest mod, Action reset, Action save, bool titleScreenOnly = false);
+	void AddKeybindList(IManifest mod, Func<KeybindList> getValue, Action<KeybindList> setValue, Func<string> name, Func<string>? tooltip = null, string? fieldId = null);
+}

@@ -294,4 +294,99 @@ internal sealed class SkullCavernElevatorManager {
 		b.Draw(Instance.LobbyElevatorTexture, position, null, Color.White, 0f, Vector2.Zero, 4f, SpriteEffects.None, layerDepth);
 	}
 	private sealed record ProgressUpdate(int Day, int Floor);
+
+	/// <summary>
+	/// Each flag is a real check: the four patches are installed under this mod's Harmony id, the
+	/// floor arithmetic holds on samples, and the request policy accepts and refuses samples.
+	/// </summary>
+	internal IDictionary<string, bool> GetValidationStatus() {
+		return new Dictionary<string, bool> {
+			["MineResetPatch"] = HasOwnedPatch(AccessTools.Method(typeof(MineShaft), nameof(MineShaft.resetLocalState)), info => info.Postfixes),
+			["MineActionPatch"] = HasOwnedPatch(AccessTools.Method(typeof(MineShaft), nameof(MineShaft.checkAction)), info => info.Prefixes),
+			["LocationActionPatch"] = HasOwnedPatch(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)), info => info.Prefixes),
+			["LocationDrawPatch"] = HasOwnedPatch(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.draw), new[] { typeof(SpriteBatch) }), info => info.Postfixes),
+			["CheckpointRounding"] = CheckpointForDisplayedFloor(23) == 20 && CheckpointForDisplayedFloor(25) == 25 && CheckpointForDisplayedFloor(4) == 0,
+			["FloorToMineLevel"] = ToMineLevel(1) == 121 && ToMineLevel(25) == 145,
+			["RequestAcceptsReachedCheckpoint"] = SkullCavernProgressRequestPolicy.IsValid(true, true, 23, 10, 10, 20),
+			["RequestRefusesOtherDay"] = !SkullCavernProgressRequestPolicy.IsValid(true, true, 23, 9, 10, 20),
+			["RequestRefusesUnreachedFloor"] = !SkullCavernProgressRequestPolicy.IsValid(true, true, 23, 10, 10, 25)
+				&& !SkullCavernProgressRequestPolicy.IsValid(true, true, 23, 10, 10, 12),
+			["RequestRefusesOutsideCavern"] = !SkullCavernProgressRequestPolicy.IsValid(true, false, -1, 10, 10, 5)
+				&& !SkullCavernProgressRequestPolicy.IsValid(false, false, -1, 10, 10, 5)
+		};
+	}
+
+	private bool HasOwnedPatch(MethodInfo method, Func<Patches, IEnumerable<Patch>> kind) {
+		Patches? info = Harmony.GetPatchInfo(method);
+		return info != null && kind(info).Any(patch => patch.owner == Harmony.Id);
+	}
+}
+
+/// <summary>The host's check of a farmhand's Skull Cavern progress report.</summary>
+internal static class SkullCavernProgressRequestPolicy {
+	/// <summary>
+	/// The sender must be online on a Skull Cavern floor, the report must be for today, and the
+	/// floor must be a positive checkpoint no higher than the checkpoint of the floor they stand on.
+	/// </summary>
+	internal static bool IsValid(bool playerFound, bool insideSkullFloor, int displayedFloor, int requestDay, int currentDay, int requestedFloor) {
+		return playerFound
+			&& insideSkullFloor
+			&& requestDay == currentDay
+			&& requestedFloor > 0
+			&& requestedFloor % 5 == 0
+			&& requestedFloor <= SkullCavernElevatorManager.CheckpointForDisplayedFloor(displayedFloor);
+	}
+}
+
+/// <summary>Offers every checkpoint floor reached today and takes the player to the chosen Skull Cavern floor.</summary>
+internal sealed class SkullCavernElevatorMenu : IClickableMenu {
+	private const int ButtonSize = 64;
+	private const int ButtonSpacing = 80;
+	private const int Columns = 5;
+	private readonly List<ClickableComponent> FloorButtons = new();
+	private readonly string Title;
+
+	public SkullCavernElevatorMenu(int checkpoint, ITranslationHelper translation)
+		: base(0, 0, 0, 0, true) {
+		Title = translation.Get("elevator.title");
+		int floors = checkpoint / 5;
+		width = Math.Max(3, Math.Min(floors, Columns)) * ButtonSpacing + borderWidth * 2;
+		height = (floors + Columns - 1) / Columns * ButtonSpacing + ButtonSpacing + borderWidth * 2;
+		xPositionOnScreen = Game1.uiViewport.Width / 2 - width / 2;
+		yPositionOnScreen = Game1.uiViewport.Height / 2 - height / 2;
+		for (int index = 0; index < floors; index++) {
+			FloorButtons.Add(new ClickableComponent(
+				new Rectangle(
+					xPositionOnScreen + borderWidth + index % Columns * ButtonSpacing,
+					yPositionOnScreen + borderWidth + ButtonSpacing + index / Columns * ButtonSpacing,
+					ButtonSize,
+					ButtonSize
+				),
+				((index + 1) * 5).ToString()
+			));
+		}
+		initializeUpperRightCloseButton();
+	}
+
+	public override void receiveLeftClick(int x, int y, bool playSound = true) {
+		ClickableComponent? button = FloorButtons.FirstOrDefault(candidate => candidate.containsPoint(x, y));
+		if (button == null) {
+			base.receiveLeftClick(x, y, playSound);
+			return;
+		}
+		exitThisMenu();
+		Game1.enterMine(SkullCavernElevatorManager.ToMineLevel(int.Parse(button.name)));
+	}
+
+	public override void draw(SpriteBatch b) {
+		drawTextureBox(b, xPositionOnScreen, yPositionOnScreen, width, height, Color.White);
+		b.DrawString(Game1.dialogueFont, Title, new Vector2(xPositionOnScreen + borderWidth, yPositionOnScreen + borderWidth), Game1.textColor);
+		foreach (ClickableComponent button in FloorButtons) {
+			drawTextureBox(b, button.bounds.X, button.bounds.Y, button.bounds.Width, button.bounds.Height, button.containsPoint(Game1.getMouseX(), Game1.getMouseY()) ? Color.Wheat : Color.White);
+			Vector2 size = Game1.smallFont.MeasureString(button.name);
+			b.DrawString(Game1.smallFont, button.name, new Vector2(button.bounds.Center.X - size.X / 2, button.bounds.Center.Y - size.Y / 2), Game1.textColor);
+		}
+		base.draw(b);
+		drawMouse(b);
+	}
 }

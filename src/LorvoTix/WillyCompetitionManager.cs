@@ -1726,10 +1726,10 @@ internal sealed class WillyCompetitionManager {
             willy.endOfRouteBehaviorName.Value = "dick_fish";
             willy.doingEndOfRouteAnimation.Value = true;
             StartRouteBehavior.Invoke(willy, new object[] { "dick_fish" });
-            WillyFishingManager.SetCompetitionMode(willy, active: true);
+            WillyFishingManager.SetCompetitionMode(willy, enabled: true);
         }
         else {
-            WillyFishingManager.SetCompetitionMode(willy, active: false);
+            WillyFishingManager.SetCompetitionMode(willy, enabled: false);
         }
     }
 
@@ -1778,7 +1778,7 @@ internal sealed class WillyCompetitionManager {
             return;
         }
 
-        WillyFishingManager.SetCompetitionMode(willy, active: false);
+        WillyFishingManager.SetCompetitionMode(willy, enabled: false);
         try {
             // Release the competition fishing pose before handing Willy back
             // to his schedule.

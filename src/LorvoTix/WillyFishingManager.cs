@@ -43,7 +43,7 @@ internal sealed class WillyFishingManager
             && WillyFishingPolicy.GetAddedDistance(10) == 3
             && WillyFishingPolicy.GetAddedDistance(15) == 4,
         ["NativeCatchTiming"] = WillyFishingPolicy.GetMaximumBiteRoll(15) == 6250
-            && WillyFishingPolicy.GetWillyBiteDelay(600, firstCast: false) == 650f
+            && WillyFishingPolicy.GetWillyBiteDelay(600, isFirstCast: false) == 650f
             && Math.Abs(0f) < 0.01f
             && !WillyFishingPolicy.TryGetFishFlightProgress(0.05f, 1, out _)
             && WillyFishingPolicy.TryGetFishFlightProgress(1f, 2, out float finalFishProgress)
