@@ -5,5 +5,5 @@ namespace Field_Harvest;
 
 public class ModEntry : Mod
 {
-    public override void Entry(IModHelper helper) => Monitor.Log("Field_Harvest module started.", LogLevel.Trace);
+    public override void Entry(IModHelper helper) { }
 }

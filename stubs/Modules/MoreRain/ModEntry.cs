@@ -5,5 +5,5 @@ namespace MoreRain;
 
 public class ModEntry : Mod
 {
-    public override void Entry(IModHelper helper) => Monitor.Log("MoreRain module started.", LogLevel.Trace);
+    public override void Entry(IModHelper helper) { }
 }

@@ -5,5 +5,5 @@ namespace SelfServe;
 
 public class ModEntry : Mod
 {
-    public override void Entry(IModHelper helper) => Monitor.Log("SelfServe module started.", LogLevel.Trace);
+    public override void Entry(IModHelper helper) { }
 }

@@ -5,5 +5,5 @@ namespace SitForStaminaMod;
 
 public class ModEntry : Mod
 {
-    public override void Entry(IModHelper helper) => Monitor.Log("SitForStaminaMod module started.", LogLevel.Trace);
+    public override void Entry(IModHelper helper) { }
 }

@@ -5,5 +5,5 @@ namespace SkipIntro;
 
 public class ModEntry : Mod
 {
-    public override void Entry(IModHelper helper) => Monitor.Log("SkipIntro module started.", LogLevel.Trace);
+    public override void Entry(IModHelper helper) { }
 }
