@@ -26,13 +26,15 @@ namespace StardewModdingAPI
                 console.Start();
                 TimeSpan step = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60), total = TimeSpan.Zero;
                 var clock = Stopwatch.StartNew();
-                while (console.RunQueued())
+                // Queued commands run after each tick, so the day's first tick has run before them.
+                do
                 {
                     ConsoleInput.Guard("update", () => core.Tick(new GameTime(total += step, step)));
                     TimeSpan wait = total - clock.Elapsed;
                     if (wait > TimeSpan.Zero)
                         Thread.Sleep(wait);
                 }
+                while (console.RunQueued());
             }
             else
             {
@@ -124,17 +126,14 @@ namespace StardewModdingAPI
 
         protected override void Update(GameTime time)
         {
-            if (!console.RunQueued())
-            {
-                Exit();
-                return;
-            }
             ConsoleInput.Guard("update", () =>
             {
                 if (IsActive)
                     ReadInput();
                 core.Tick(time);
             });
+            if (!console.RunQueued())
+                Exit();
         }
 
         private void ReadInput()

@@ -802,7 +802,7 @@ namespace StardewValley.Pathfinding
                 {
                     Point next = new(current.X + d.X, current.Y + d.Y);
                     if (previous.ContainsKey(next) || !location.isTileOnMap(next.X, next.Y)) continue;
-                    if (next != endPoint && !location.isTileWalkableForNpc(next)) continue;
+                    if (next != endPoint && !location.isTileWalkableForNpc(next, npc)) continue;
                     previous[next] = current;
                     if (next == endPoint)
                     {

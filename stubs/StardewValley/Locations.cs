@@ -179,10 +179,11 @@ namespace StardewValley
             return collisionMask.HasFlag(CollisionMask.Farmers) && farmers.Any(f => f.Tile == tile);
         }
 
-        public bool isTileWalkableForNpc(Point tile)
+        public bool isTileWalkableForNpc(Point tile, Character npc)
         {
             Vector2 v = new(tile.X, tile.Y);
             return isTilePassable(v) && !(objects.TryGetValue(v, out Object obj) && !obj.isPassable())
+                && !(terrainFeatures.TryGetValue(v, out TerrainFeature feature) && !feature.isPassable(npc))
                 && !largeTerrainFeatures.Any(f => f.getBoundingBox().Contains(tile.X * 64 + 32, tile.Y * 64 + 32));
         }
 
