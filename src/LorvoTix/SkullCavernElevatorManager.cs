@@ -301,10 +301,10 @@ internal sealed class SkullCavernElevatorManager {
 	/// </summary>
 	internal IDictionary<string, bool> GetValidationStatus() {
 		return new Dictionary<string, bool> {
-			["MineResetPatch"] = HasOwnedPatch(AccessTools.Method(typeof(MineShaft), nameof(MineShaft.resetLocalState)), info => info.Postfixes),
-			["MineActionPatch"] = HasOwnedPatch(AccessTools.Method(typeof(MineShaft), nameof(MineShaft.checkAction)), info => info.Prefixes),
-			["LocationActionPatch"] = HasOwnedPatch(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)), info => info.Prefixes),
-			["LocationDrawPatch"] = HasOwnedPatch(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.draw), new[] { typeof(SpriteBatch) }), info => info.Postfixes),
+			["MineResetPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(MineShaft), nameof(MineShaft.resetLocalState)))?.Postfixes.Any(patch => patch.owner == Harmony.Id) == true,
+			["MineActionPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(MineShaft), nameof(MineShaft.checkAction)))?.Prefixes.Any(patch => patch.owner == Harmony.Id) == true,
+			["LocationActionPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)))?.Prefixes.Any(patch => patch.owner == Harmony.Id) == true,
+			["LocationDrawPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.draw), new[] { typeof(SpriteBatch) }))?.Postfixes.Any(patch => patch.owner == Harmony.Id) == true,
 			["CheckpointRounding"] = CheckpointForDisplayedFloor(23) == 20 && CheckpointForDisplayedFloor(25) == 25 && CheckpointForDisplayedFloor(4) == 0,
 			["FloorToMineLevel"] = ToMineLevel(1) == 121 && ToMineLevel(25) == 145,
 			["RequestAcceptsReachedCheckpoint"] = SkullCavernProgressRequestPolicy.IsValid(true, true, 23, 10, 10, 20),
@@ -314,11 +314,6 @@ internal sealed class SkullCavernElevatorManager {
 			["RequestRefusesOutsideCavern"] = !SkullCavernProgressRequestPolicy.IsValid(true, false, -1, 10, 10, 5)
 				&& !SkullCavernProgressRequestPolicy.IsValid(false, false, -1, 10, 10, 5)
 		};
-	}
-
-	private bool HasOwnedPatch(MethodInfo method, Func<Patches, IEnumerable<Patch>> kind) {
-		Patches? info = Harmony.GetPatchInfo(method);
-		return info != null && kind(info).Any(patch => patch.owner == Harmony.Id);
 	}
 }
 

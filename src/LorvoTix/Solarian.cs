@@ -245,16 +245,10 @@ internal sealed class SolarianQuestManager
                 && !SolarianQuestPolicy.HasFightRequirements(20, true, true, true, 0b011_1111),
             ["RitualCentreSearch"] = Game1.getLocationFromName("Farm") is Farm farm && FindRitualCentre(farm) is Point centre
                 && SolarianQuestPolicy.GetRitualOffsets().All(offset => IsOpenGround(farm, centre.X + offset.X, centre.Y + offset.Y)),
-            ["GerbilActionPatch"] = HasOwnedPatch(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)), info => info.Prefixes),
-            ["BootsSpeedPatch"] = HasOwnedPatch(AccessTools.Method(typeof(Farmer), nameof(Farmer.getMovementSpeed)), info => info.Postfixes),
+            ["GerbilActionPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)))?.Prefixes.Any(patch => patch.owner == Harmony.Id) == true,
+            ["BootsSpeedPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(Farmer), nameof(Farmer.getMovementSpeed)))?.Postfixes.Any(patch => patch.owner == Harmony.Id) == true,
             ["BootsSalePrice"] = boots.sellToStorePrice() == SolarianQuestPolicy.BootsSalePrice
         };
-    }
-
-    private bool HasOwnedPatch(System.Reflection.MethodInfo method, Func<Patches, IEnumerable<Patch>> kind)
-    {
-        Patches? info = Harmony.GetPatchInfo(method);
-        return info != null && kind(info).Any(patch => patch.owner == Harmony.Id);
     }
 
     private void OnDayStarted(object? sender, DayStartedEventArgs e)
