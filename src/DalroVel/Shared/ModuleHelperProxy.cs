@@ -28,8 +28,9 @@ internal static class ModuleHelperProxy
         {
             string id = args.Length > 0 ? args[0] as string ?? "" : "";
             Mod? hosted = resolveHostedModule(id);
+            // A module counts itself as loaded, even while its own Entry runs.
             if (method.Name == nameof(IModRegistry.IsLoaded))
-                return hosted is not null || helper.ModRegistry.IsLoaded(id);
+                return hosted is not null || id.Equals(legacyId, StringComparison.OrdinalIgnoreCase) || helper.ModRegistry.IsLoaded(id);
             if (method.Name != nameof(IModRegistry.GetApi))
                 return method.Invoke(helper.ModRegistry, args);
             if (hosted is not null)
@@ -45,7 +46,6 @@ internal static class ModuleHelperProxy
         return Forward<IModHelper>((method, args) => method.Name switch
         {
             "get_DirectoryPath" => Path.Combine(helper.DirectoryPath, folder),
-            "get_ModID" => legacyId,
             "get_Data" => data,
             "get_ModRegistry" => registry,
             // A missing config is created from the model's defaults and written, as for a mod.
