@@ -9,20 +9,16 @@ namespace StardewModdingAPI
 {
     public interface ICursorPosition
     {
-        Vector2 ScreenPixels { get; }
-        Vector2 Tile { get; }
         Vector2 GrabTile { get; }
     }
 
     public interface IAssetName
     {
-        string BaseName { get; }
         bool IsEquivalentTo(string assetName);
     }
 
     public interface IAssetData
     {
-        object Data { get; }
         IAssetDataForDictionary<TKey, TValue> AsDictionary<TKey, TValue>();
     }
 
@@ -47,7 +43,6 @@ namespace StardewModdingAPI.Events
     public interface IGameLoopEvents
     {
         event EventHandler<GameLaunchedEventArgs> GameLaunched;
-        event EventHandler<UpdateTickingEventArgs> UpdateTicking;
         event EventHandler<UpdateTickedEventArgs> UpdateTicked;
         event EventHandler<OneSecondUpdateTickedEventArgs> OneSecondUpdateTicked;
         event EventHandler<SaveLoadedEventArgs> SaveLoaded;
@@ -86,7 +81,6 @@ namespace StardewModdingAPI.Events
         public IMultiplayerEvents Multiplayer => this;
         public IContentEvents Content => this;
         public event EventHandler<GameLaunchedEventArgs> GameLaunched;
-        public event EventHandler<UpdateTickingEventArgs> UpdateTicking;
         public event EventHandler<UpdateTickedEventArgs> UpdateTicked;
         public event EventHandler<OneSecondUpdateTickedEventArgs> OneSecondUpdateTicked;
         public event EventHandler<SaveLoadedEventArgs> SaveLoaded;
@@ -120,7 +114,7 @@ namespace StardewModdingAPI.Events
         }
     }
 
-    public enum AssetEditPriority { Early = -1000, Default = 0, Late = 1000 }
+    public enum AssetEditPriority { Default = 0, Late = 1000 }
 
     public class GameLaunchedEventArgs : EventArgs { }
     public class SaveLoadedEventArgs : EventArgs { }
@@ -129,13 +123,11 @@ namespace StardewModdingAPI.Events
     public class SavingEventArgs : EventArgs { }
     public class ReturnedToTitleEventArgs : EventArgs { }
 
-    public class UpdateTickingEventArgs(uint ticks) : EventArgs { public uint Ticks => ticks; }
-    public class UpdateTickedEventArgs(uint ticks) : EventArgs { public uint Ticks => ticks; }
-    public class OneSecondUpdateTickedEventArgs(uint ticks) : EventArgs { public uint Ticks => ticks; }
+    public class UpdateTickedEventArgs : EventArgs { }
+    public class OneSecondUpdateTickedEventArgs : EventArgs { }
 
-    public class TimeChangedEventArgs(int oldTime, int newTime) : EventArgs
+    public class TimeChangedEventArgs(int newTime) : EventArgs
     {
-        public int OldTime => oldTime;
         public int NewTime => newTime;
     }
 
@@ -172,7 +164,6 @@ namespace StardewModdingAPI.Events
     public class AssetRequestedEventArgs(IAssetName name) : EventArgs
     {
         internal readonly List<(Action<IAssetData> Edit, AssetEditPriority Priority)> Edits = new();
-        public IAssetName Name => name;
         public IAssetName NameWithoutLocale => name;
         public void Edit(Action<IAssetData> apply, AssetEditPriority priority = AssetEditPriority.Default) => Edits.Add((apply, priority));
     }

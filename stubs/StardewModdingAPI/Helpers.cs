@@ -14,7 +14,6 @@ namespace StardewModdingAPI
         string DirectoryPath { get; }
         IModEvents Events { get; }
         ICommandHelper ConsoleCommands { get; }
-        IGameContentHelper GameContent { get; }
         IModContentHelper ModContent { get; }
         IDataHelper Data { get; }
         ITranslationHelper Translation { get; }
@@ -25,7 +24,6 @@ namespace StardewModdingAPI
         void WriteConfig<TConfig>(TConfig config) where TConfig : class, new();
     }
 
-    public interface IGameContentHelper { T Load<T>(string assetName); }
     public interface IModContentHelper { T Load<T>(string relativePath); }
 
     public interface IDataHelper
@@ -57,7 +55,6 @@ namespace StardewModdingAPI
 
     public class Translation(string key, string text)
     {
-        public string Key => key;
         public override string ToString() => text ?? $"(no translation:{key})";
         public static implicit operator string(Translation translation) => translation?.ToString();
     }
@@ -92,14 +89,13 @@ namespace StardewModdingAPI.Framework
         }
     }
 
-    internal sealed class ModHelper(ModMetadata mod, SCore core) : IModHelper, IGameContentHelper, IModContentHelper, IDataHelper, ITranslationHelper, IModRegistry, IMultiplayerHelper, IInputHelper
+    internal sealed class ModHelper(ModMetadata mod, SCore core) : IModHelper, IModContentHelper, IDataHelper, ITranslationHelper, IModRegistry, IMultiplayerHelper, IInputHelper
     {
         private Dictionary<string, string> translations;
 
         public string DirectoryPath => mod.DirectoryPath;
         public IModEvents Events => core.Events;
         public ICommandHelper ConsoleCommands { get; } = new CommandHelper(mod, core.Commands);
-        public IGameContentHelper GameContent => this;
         public IModContentHelper ModContent => this;
         public IDataHelper Data => this;
         public ITranslationHelper Translation => this;
@@ -129,8 +125,6 @@ namespace StardewModdingAPI.Framework
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, JsonSerializer.Serialize(data, SCore.Json));
         }
-
-        T IGameContentHelper.Load<T>(string assetName) => Game1.content.Load<T>(assetName);
 
         // The mod's own files: a PNG becomes a texture (none without a graphics device), anything else is read as JSON.
         T IModContentHelper.Load<T>(string relativePath)

@@ -14,7 +14,7 @@ namespace StardewModdingAPI
         public virtual object GetApi() => null;
     }
 
-    public enum LogLevel { Trace, Debug, Info, Warn, Error, Alert }
+    public enum LogLevel { Trace, Info, Warn, Error }
 
     public interface IMonitor
     {
@@ -23,22 +23,14 @@ namespace StardewModdingAPI
 
     public interface ISemanticVersion
     {
-        int MajorVersion { get; }
-        int MinorVersion { get; }
-        int PatchVersion { get; }
     }
 
     public interface IManifestContentPackFor
     {
-        string UniqueID { get; }
-        ISemanticVersion MinimumVersion { get; }
     }
 
     public interface IManifestDependency
     {
-        string UniqueID { get; }
-        ISemanticVersion MinimumVersion { get; }
-        bool IsRequired { get; }
     }
 
     public interface IManifest
@@ -99,8 +91,6 @@ namespace StardewModdingAPI
         public IManifestDependency[] Dependencies { get; init; } = Array.Empty<IManifestDependency>();
         public string[] UpdateKeys { get; init; } = Array.Empty<string>();
         public IDictionary<string, object> ExtraFields { get; } = new Dictionary<string, object>();
-        public ISemanticVersion MinimumVersion { get; init; }
-        public bool IsRequired { get; init; } = true;
 
         private static readonly string[] Known = { "Name", "Description", "Author", "Version", "MinimumApiVersion", "MinimumGameVersion", "UniqueID", "EntryDll", "ContentPackFor", "Dependencies", "UpdateKeys" };
 
@@ -122,7 +112,7 @@ namespace StardewModdingAPI
             {
                 Name = S("Name"), Description = S("Description"), Author = S("Author"), Version = V("Version"),
                 MinimumApiVersion = V("MinimumApiVersion"), MinimumGameVersion = V("MinimumGameVersion"), UniqueID = S("UniqueID"),
-                EntryDll = S("EntryDll"), MinimumVersion = V("MinimumVersion"), IsRequired = S("IsRequired") != "false",
+                EntryDll = S("EntryDll"),
                 ContentPackFor = N("ContentPackFor") is JsonObject pack ? Read(pack) : null,
                 Dependencies = (N("Dependencies") as JsonArray)?.OfType<JsonObject>().Select(d => (IManifestDependency)Read(d)).ToArray() ?? Array.Empty<IManifestDependency>(),
                 UpdateKeys = (N("UpdateKeys") as JsonArray)?.Select(k => k?.ToString()).ToArray() ?? Array.Empty<string>()

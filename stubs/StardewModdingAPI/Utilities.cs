@@ -102,9 +102,6 @@ namespace StardewModdingAPI.Utilities
     // A calendar date: 28 days a season, four seasons a year.
     public class SDate(int day, Season season, int year)
     {
-        public int Day => day;
-        public Season Season => season;
-        public int Year => year;
         public int DaysSinceStart => (year - 1) * 112 + (int)season * 28 + day;
 
         public static SDate Now() => new(Game1.dayOfMonth, Enum.Parse<Season>(Game1.currentSeason, true), Game1.year);

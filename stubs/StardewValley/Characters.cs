@@ -19,7 +19,6 @@ namespace StardewValley
         public string textureName;
         public int SpriteWidth = 16, SpriteHeight = 32, CurrentFrame;
         public List<FarmerSprite.AnimationFrame> CurrentAnimation;
-        public AnimatedSprite() { }
         public AnimatedSprite(string textureName, int currentFrame, int spriteWidth, int spriteHeight)
         {
             this.textureName = textureName; CurrentFrame = currentFrame; SpriteWidth = spriteWidth; SpriteHeight = spriteHeight;
@@ -71,7 +70,6 @@ namespace StardewValley
         private AnimationFrame[] singleAnimation;
         private float frameTimer;
         public int currentAnimationIndex;
-        public bool PauseForSingleAnimation;
         public Farmer Owner;
 
         public FarmerSprite() : base(null, 0, 16, 32) { }
@@ -82,7 +80,6 @@ namespace StardewValley
             singleAnimation = animation;
             currentAnimationIndex = 0;
             frameTimer = 0;
-            PauseForSingleAnimation = animation.Length > 0;
             if (animation.Length == 0) return;
             CurrentFrame = animation[0].frame;
             if (!animation[0].behaviorAtEndOfFrame) animation[0].frameBehavior?.Invoke(Owner);
@@ -110,7 +107,6 @@ namespace StardewValley
                 if (currentAnimationIndex >= animation.Length)
                 {
                     singleAnimation = null;
-                    PauseForSingleAnimation = false;
                     currentAnimationIndex = 0;
                     Owner?.OnAnimationFinished();
                     return;
@@ -120,7 +116,7 @@ namespace StardewValley
             }
         }
 
-        public void StopSingleAnimation() { singleAnimation = null; PauseForSingleAnimation = false; currentAnimationIndex = 0; }
+        public void StopSingleAnimation() { singleAnimation = null; currentAnimationIndex = 0; }
     }
 
     public class FarmerRenderer
@@ -156,8 +152,6 @@ namespace StardewValley
         public int speed = 2;
         public bool drawOnTop, flip;
         public float rotation, scale = 1f;
-        public bool IsMonster => this is Monsters.Monster;
-
         public virtual Rectangle GetBoundingBox() => new((int)Position.X + 8, (int)Position.Y + 16, 48, 32);
         public Point StandingPixel => GetBoundingBox().Center;
         public Point TilePoint => new((int)Math.Floor(StandingPixel.X / 64f), (int)Math.Floor(StandingPixel.Y / 64f));
@@ -201,7 +195,6 @@ namespace StardewValley
         public int MaxItems { get; set; } = 36;
         public long UniqueMultiplayerID { get; set; }
         public bool IsMale = true;
-        public bool IsMainPlayer => this == Game1.MasterPlayer;
         public bool IsLocalPlayer => this == Game1.player;
         public bool IsDedicatedPlayer => false;
         public bool isUnclaimedFarmhand => false;
@@ -227,7 +220,6 @@ namespace StardewValley
         public string defaultChatColor = "white";
         public float Stamina = 270f;
         public int MaxStamina = 270;
-        public Item mostRecentlyGrabbedItem;
         public int movementDirection = -1;
         public bool HasTownKey;
 
@@ -242,7 +234,7 @@ namespace StardewValley
         public float getMovementSpeed() => speed;
 
         // Monster hits are softened by boots; a farmer knocked out wakes up at home.
-        public void takeDamage(int damage, bool overrideParry, Monsters.Monster damager)
+        public void takeDamage(int damage)
         {
             health -= Math.Max(1, damage - (boots.Value?.defenseBonus.Value ?? 0));
             Game1.playSound("ow");
@@ -335,7 +327,6 @@ namespace StardewValley
             }
             int before = item.Stack;
             Item left = addItemToInventory(item);
-            mostRecentlyGrabbedItem = item;
             if (left is null && makeActiveObject) CurrentToolIndex = Items.IndexOf(item) is int i and >= 0 ? i : CurrentToolIndex;
             if (left is null || left.Stack < before)
                 Game1.addHUDMessage(new HUDMessage($"{item.DisplayName} x{before - (left?.Stack ?? 0)}", HUDMessage.newQuest_type));
@@ -353,13 +344,11 @@ namespace StardewValley
             return false;
         }
 
-        public void addItemByMenuIfNecessary(Item item, ItemGrabMenu.behaviorOnItemSelect itemSelectedCallback = null)
+        public void addItemByMenuIfNecessary(Item item)
         {
             if (item is null) return;
             if (!addItemToInventoryBool(item))
                 Game1.activeClickableMenu = new ItemGrabMenu(new List<Item> { item });
-            else
-                itemSelectedCallback?.Invoke(item, this);
         }
 
         public void addItemsByMenuIfNecessary(List<Item> items)
@@ -434,7 +423,7 @@ namespace StardewValley
 
         public NPC() { }
 
-        public NPC(AnimatedSprite sprite, Vector2 position, string defaultMap, int facingDir, string name, bool datable, Texture2D portrait)
+        public NPC(AnimatedSprite sprite, Vector2 position, string defaultMap, int facingDir, string name)
         {
             Sprite = sprite; Position = position; DefaultPosition = position; DefaultMap = defaultMap;
             DefaultFacingDirection = facingDir; FacingDirection = facingDir; Name = name;
@@ -487,12 +476,6 @@ namespace StardewValley
             string key = keys.FirstOrDefault(master.ContainsKey);
             if (key is null) { schedule = null; return false; }
             return TryLoadSchedule(key, parseMasterSchedule(key, master[key]));
-        }
-
-        public bool TryLoadSchedule(string key)
-        {
-            Dictionary<string, string> master = Game1.content.Load<Dictionary<string, string>>("Characters/schedules/" + Name);
-            return master.TryGetValue(key, out string raw) && TryLoadSchedule(key, parseMasterSchedule(key, raw));
         }
 
         public bool TryLoadSchedule(string key, Dictionary<int, SchedulePathDescription> schedule)
@@ -643,7 +626,7 @@ namespace StardewValley
 
         public bool isAdult() => age.Value >= 3;
 
-        public void pet(Farmer who)
+        public void pet()
         {
             if (wasPet.Value) return;
             wasPet.Value = true;
@@ -679,7 +662,6 @@ namespace StardewValley.Monsters
         public int MaxHealth { get => maxHealth.Value; set => maxHealth.Value = value; }
         public int DamageToFarmer { get => damageToFarmer.Value; set => damageToFarmer.Value = value; }
         public override bool IsVillager => false;
-        public Monster() { }
         public Monster(string name, Vector2 position)
         {
             Name = name; Position = position; Sprite = new AnimatedSprite("Characters/Monsters/" + name, 0, 16, 24);
@@ -702,7 +684,7 @@ namespace StardewValley.Monsters
             attackCooldown -= (float)time.ElapsedGameTime.TotalMilliseconds;
             if (attackCooldown <= 0 && GetBoundingBox().Intersects(target.GetBoundingBox()))
             {
-                target.takeDamage(DamageToFarmer, false, this);
+                target.takeDamage(DamageToFarmer);
                 attackCooldown = 1000f;
             }
         }

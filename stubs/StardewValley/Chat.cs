@@ -9,7 +9,7 @@ namespace StardewValley.Menus
 
     public class TextBox
     {
-        protected Texture2D _textBoxTexture, _caretTexture;
+        protected Texture2D _textBoxTexture;
         protected SpriteFont _font;
         protected Color _textColor;
         private string text = "";
@@ -21,7 +21,7 @@ namespace StardewValley.Menus
 
         public TextBox(Texture2D textBoxTexture, Texture2D caretTexture, SpriteFont font, Color textColor)
         {
-            _textBoxTexture = textBoxTexture; _caretTexture = caretTexture; _font = font; _textColor = textColor;
+            _textBoxTexture = textBoxTexture; _font = font; _textColor = textColor;
         }
 
         public SpriteFont Font => _font;
@@ -37,7 +37,6 @@ namespace StardewValley.Menus
             }
         }
 
-        public void SelectMe() => Selected = true;
         public virtual void RecieveTextInput(char inputChar) => RecieveTextInput(inputChar.ToString());
         public virtual void RecieveTextInput(string text) { if (Selected) Text += text; }
 
@@ -49,7 +48,6 @@ namespace StardewValley.Menus
         }
 
         protected virtual void Backspace() { if (Text.Length > 0) Text = Text[..^1]; }
-        public virtual void Update() { }
 
         public virtual void Draw(SpriteBatch spriteBatch, bool drawShadow = true)
         {
@@ -86,7 +84,7 @@ namespace StardewValley.Menus
 
         public static Color getColorFromName(string name) => name switch
         {
-            "red" => Color.Red, "blue" => Color.DodgerBlue, "green" => Color.Green, "yellow" => Color.Gold, "purple" => Color.Purple, "gray" => Color.Gray, _ => Color.White
+            _ => Color.White
         };
 
         public static string makeMessagePlaintext(List<ChatSnippet> message, bool include_color_information)
@@ -228,7 +226,7 @@ namespace StardewValley.Menus
         public readonly List<ClickableComponent> emojiSelectionButtons = new();
         public int pageStartIndex;
 
-        public EmojiMenu(ChatBox chatBox, Texture2D emojiTexture, Texture2D chatBoxTexture) : base(chatBox.xPositionOnScreen + chatBox.width - 300, chatBox.yPositionOnScreen - 330, 300, 330)
+        public EmojiMenu(ChatBox chatBox) : base(chatBox.xPositionOnScreen + chatBox.width - 300, chatBox.yPositionOnScreen - 330, 300, 330)
         {
             this.chatBox = chatBox;
             for (int i = 0; i < 42; i++)
@@ -260,7 +258,7 @@ namespace StardewValley.Menus
 
     public class ChatBox : IClickableMenu
     {
-        public const int chatMessage = 0, errorMessage = 1, userNotificationMessage = 2, privateMessage = 3, defaultMaxMessages = 10, timeToDisplayMessages = 600, chatboxWidth = 896, chatboxHeight = 56;
+        public const int chatMessage = 0, errorMessage = 1, defaultMaxMessages = 10, timeToDisplayMessages = 600, chatboxWidth = 896, chatboxHeight = 56;
         public static Texture2D emojiTexture;
         public ChatTextBox chatBox;
         public ClickableComponent chatBoxCC;
@@ -279,7 +277,7 @@ namespace StardewValley.Menus
             chatBox.OnEnterPressed += textBoxEnter;
             chatBoxCC = new ClickableComponent(new Rectangle(chatBox.X, chatBox.Y, chatBox.Width, chatBox.Height), "") { myID = 101 };
             emojiMenuIcon = new ClickableTextureComponent(new Rectangle(xPositionOnScreen + chatBox.Width + 8, yPositionOnScreen + 8, 40, 36), emojiTexture, new Rectangle(0, 0, 9, 9), 4f) { myID = 102 };
-            emojiMenu = new EmojiMenu(this, emojiTexture, chatTexture);
+            emojiMenu = new EmojiMenu(this);
         }
 
         public void updatePosition()

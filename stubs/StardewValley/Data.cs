@@ -15,7 +15,6 @@ namespace StardewValley.GameData
         public string ItemId { get; set; }
         public string Condition { get; set; }
         public int MinStack { get; set; } = -1;
-        public int MaxStack { get; set; } = -1;
         public int Quality { get; set; } = -1;
     }
 }
@@ -24,7 +23,6 @@ namespace StardewValley.GameData.Machines
 {
     public class MachineData
     {
-        public List<string> OutputRules { get; set; } = new();
     }
 }
 
@@ -68,7 +66,6 @@ namespace StardewValley.GameData.Locations
 
     public class LocationData
     {
-        public string DisplayName { get; set; }
         public List<SpawnFishData> Fish { get; set; } = new();
     }
 }
@@ -193,7 +190,7 @@ namespace StardewValley
 
         public static Dictionary<string, string> AnimationDescriptions() => new()
         {
-            ["dick_fish"] = "16 17 18 19", ["pierre_sweep"] = "20 21 22 23",
+            ["dick_fish"] = "16 17 18 19",
         };
 
         // Name -> "home location/x/y/facing/villager".
@@ -225,18 +222,18 @@ namespace StardewValley
             var map = new Map(id);
             var sheet = new TileSheet(id.StartsWith("UndergroundMine") ? "mine" : "outdoors");
             map.AddTileSheet(sheet);
-            foreach (string layerId in new[] { "Back", "Buildings", "Front", "AlwaysFront" }) map.AddLayer(new Layer(layerId, map, width, height));
+            foreach (string layerId in new[] { "Back", "Buildings", "Front" }) map.AddLayer(new Layer(layerId, map, width, height));
             Layer back = map.GetLayer("Back"), buildings = map.GetLayer("Buildings");
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                 {
                     char c = x < rows[y].Length ? rows[y][x] : ' ';
                     if (c == ' ') continue;
-                    var tile = new StaticTile(back, sheet, BlendMode.Alpha, c == '~' ? 76 : c == ',' ? 1 : 0);
+                    var tile = new StaticTile(back, sheet, c == '~' ? 76 : c == ',' ? 1 : 0);
                     if (c == '~') tile.Properties["Water"] = "T";
                     if (c == '.' && diggable) tile.Properties["Diggable"] = "T";
                     back.Tiles[x, y] = tile;
-                    if (c == '#') buildings.Tiles[x, y] = new StaticTile(buildings, sheet, BlendMode.Alpha, 77);
+                    if (c == '#') buildings.Tiles[x, y] = new StaticTile(buildings, sheet, 77);
                 }
             return map;
         }
@@ -315,7 +312,7 @@ namespace StardewValley
             {
                 string[] f = raw.Split('/');
                 GameLocation home = Game1.getLocationFromName(f[0]);
-                var npc = new NPC(new AnimatedSprite("Characters/" + name, 0, 16, 32), new Vector2(int.Parse(f[1]) * 64, int.Parse(f[2]) * 64), f[0], int.Parse(f[3]), name, false, null);
+                var npc = new NPC(new AnimatedSprite("Characters/" + name, 0, 16, 32), new Vector2(int.Parse(f[1]) * 64, int.Parse(f[2]) * 64), f[0], int.Parse(f[3]), name);
                 npc.currentLocation = home;
                 home.characters.Add(npc);
                 npc.TryLoadSchedule();
@@ -327,11 +324,11 @@ namespace StardewValley
         {
             Map map = BuildMap("UndergroundMine" + level, Room(20, 20, 10));
             Layer buildings = map.GetLayer("Buildings");
-            buildings.Tiles[10, 19] = new StaticTile(buildings, map.TileSheets[0], BlendMode.Alpha, 77);
-            var up = new StaticTile(buildings, map.TileSheets[0], BlendMode.Alpha, 115);
+            buildings.Tiles[10, 19] = new StaticTile(buildings, map.TileSheets[0], 77);
+            var up = new StaticTile(buildings, map.TileSheets[0], 115);
             up.Properties["Action"] = level > 120 ? "Warp 7 2 SkullCave" : "Warp 25 38 Town";
             buildings.Tiles[MineEntry.X, MineEntry.Y - 2] = up;
-            var down = new StaticTile(buildings, map.TileSheets[0], BlendMode.Alpha, 173);
+            var down = new StaticTile(buildings, map.TileSheets[0], 173);
             down.Properties["Action"] = "Mine " + (level + 1);
             buildings.Tiles[16, 16] = down;
             return map;

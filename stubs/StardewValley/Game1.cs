@@ -15,12 +15,12 @@ using StardewValley.Tools;
 
 namespace StardewValley.Minigames
 {
-    public interface IMinigame { bool tick(GameTime time); }
+    public interface IMinigame { }
 }
 
 namespace StardewValley.Events
 {
-    public interface FarmEvent { bool tickUpdate(GameTime time); }
+    public interface FarmEvent { }
 }
 
 namespace StardewValley
@@ -34,7 +34,6 @@ namespace StardewValley
         public int DayOfMonth { get; set; }
         public string SeasonKey => Seasons[SeasonIndex];
         public int TotalDays => ((Year - 1) * 4 + SeasonIndex) * 28 + DayOfMonth - 1;
-        public DayOfWeek DayOfWeek => (DayOfWeek)(DayOfMonth % 7);
         public override string ToString() => $"{SeasonKey} {DayOfMonth}, year {Year}";
     }
 
@@ -42,16 +41,12 @@ namespace StardewValley
     {
         public uint DaysPlayed { get; set; } = 1;
         public uint FishCaught { get; set; }
-        public readonly Dictionary<string, uint> Values = new();
-        public uint Get(string key) => Values.TryGetValue(key, out uint v) ? v : 0;
-        public void Set(string key, uint value) => Values[key] = value;
-        public uint Increment(string key, int amount = 1) => Values[key] = (uint)Math.Max(0, Get(key) + amount);
     }
 
     public class Options
     {
         public bool hardwareCursor, gamepadControls;
-        public float zoomLevel = 1f, desiredBaseZoomLevel = 1f, uiScale = 1f, desiredUIScale = 1f;
+        public float desiredBaseZoomLevel = 1f;
     }
 
     public class Multiplayer
@@ -62,11 +57,10 @@ namespace StardewValley
 
     public class HUDMessage
     {
-        public const int achievement_type = 1, newQuest_type = 2, error_type = 3, stamina_type = 4, health_type = 5, screenshot_type = 6;
+        public const int newQuest_type = 2, error_type = 3;
         public string message;
         public int whatType;
         public float timeLeft = 3500f, transparency = 1f;
-        public HUDMessage(string message) : this(message, 0) { }
         public HUDMessage(string message, int whatType) { this.message = message; this.whatType = whatType; }
         public bool update(GameTime time)
         {
@@ -78,9 +72,8 @@ namespace StardewValley
 
     public class LocalizedContentManager
     {
-        public enum LanguageCode { en, ja, ru, zh, pt, es, de, th, fr, ko, it, tr, hu, mod }
+        public enum LanguageCode { en }
         public static LanguageCode CurrentLanguageCode = LanguageCode.en;
-        public LanguageCode GetCurrentLanguage() => CurrentLanguageCode;
 
         // Fresh stand-in data on every call; textures are blank placeholders (null without a graphics device).
         public virtual T Load<T>(string assetName)
@@ -93,10 +86,8 @@ namespace StardewValley
                 "Data/Locations" => DataTables.LocationData(),
                 "Data/Crops" => DataTables.Crops(),
                 "Data/animationDescriptions" => DataTables.AnimationDescriptions(),
-                "Data/NPCDispositions" or "Data/Characters" => DataTables.Characters(),
                 _ when name.StartsWith("Characters/schedules/", StringComparison.OrdinalIgnoreCase) => DataTables.Schedule(name["Characters/schedules/".Length..]),
                 _ when typeof(T) == typeof(Texture2D) => Game1.placeholderTexture,
-                _ when typeof(T) == typeof(SpriteFont) => name.Contains("Small", StringComparison.OrdinalIgnoreCase) ? Game1.smallFont : name.Contains("Tiny", StringComparison.OrdinalIgnoreCase) ? Game1.tinyFont : Game1.dialogueFont,
                 _ => throw new ContentLoadException($"The content asset '{assetName}' doesn't exist.")
             };
             if (asset is null && typeof(T) == typeof(Texture2D)) return default;
@@ -113,7 +104,7 @@ namespace StardewValley
     public static class GameStateQuery
     {
         // Comma-separated conditions that must all hold; "!" negates one. Unknown queries are false.
-        public static bool CheckConditions(string queryString, GameLocation location = null, Farmer player = null)
+        public static bool CheckConditions(string queryString, Farmer player = null)
         {
             if (string.IsNullOrWhiteSpace(queryString)) return true;
             player ??= Game1.player;
@@ -124,12 +115,7 @@ namespace StardewValley
                 bool result = f[0] switch
                 {
                     "TRUE" => true,
-                    "FALSE" => false,
                     "PLAYER_HAS_CRAFTING_RECIPE" => player.craftingRecipes.ContainsKey(string.Join(' ', f.Skip(2))),
-                    "SEASON" => f.Skip(1).Contains(Game1.currentSeason, StringComparer.OrdinalIgnoreCase),
-                    "DAY_OF_WEEK" => f.Skip(1).Contains(Game1.shortDayNameFromDayOfSeason(Game1.dayOfMonth), StringComparer.OrdinalIgnoreCase),
-                    "TIME" => Game1.timeOfDay >= int.Parse(f[1]) && (f.Length < 3 || Game1.timeOfDay <= int.Parse(f[2])),
-                    "PLAYER_HAS_ITEM" => player.Items.CountId(ItemRegistry.QualifyItemId(f[2]) ?? f[2]) > 0,
                     _ => false
                 };
                 if (result == negate) return false;
@@ -166,10 +152,10 @@ namespace StardewValley
                 && positionNonTile.Y > v.Y - acceptableDistanceFromScreen && positionNonTile.Y < v.Y + v.Height + acceptableDistanceFromScreen;
         }
 
-        public static void drawTextWithShadow(SpriteBatch b, string text, SpriteFont font, Vector2 position, Color color, float scale = 1f, float layerDepth = -1f, int horizontalShadowOffset = -1, int verticalShadowOffset = -1, float shadowIntensity = 1f, int numShadows = 3)
+        public static void drawTextWithShadow(SpriteBatch b, string text, SpriteFont font, Vector2 position, Color color, float scale = 1f, float layerDepth = -1f)
         {
             if (layerDepth < 0) layerDepth = 0.9f;
-            b.DrawString(font, text, position + new Vector2(horizontalShadowOffset == -1 ? -4 * scale : horizontalShadowOffset, verticalShadowOffset == -1 ? 4 * scale : verticalShadowOffset), new Color(221, 148, 84) * shadowIntensity, 0f, Vector2.Zero, scale, SpriteEffects.None, layerDepth - 0.0001f);
+            b.DrawString(font, text, position + new Vector2(-4 * scale, 4 * scale), new Color(221, 148, 84), 0f, Vector2.Zero, scale, SpriteEffects.None, layerDepth - 0.0001f);
             b.DrawString(font, text, position, color, 0f, Vector2.Zero, scale, SpriteEffects.None, layerDepth);
         }
 
@@ -187,16 +173,15 @@ namespace StardewValley
         }
 
         // Opens a shop when one of its owners stands in the owner area, otherwise says nobody is at the counter.
-        public static bool TryOpenShopMenu(string shopId, GameLocation location, Rectangle? ownerArea = null, int? maxOwnerY = null, bool forceOpen = false, bool playOpenSound = true, Action<string> showClosedMessage = null)
+        public static bool TryOpenShopMenu(string shopId, GameLocation location, Rectangle? ownerArea = null)
         {
             if (!DataLoader.Shops(Game1.content).TryGetValue(shopId, out ShopData shop)) return false;
-            NPC owner = location.characters.FirstOrDefault(npc => shop.Owners.Any(o => o.Name == npc.Name || o.Name == "AnyOrNone")
-                && (ownerArea is null || ownerArea.Value.Contains(npc.TilePoint)) && (maxOwnerY is null || npc.TilePoint.Y <= maxOwnerY));
-            if (owner is null && !forceOpen && shop.Owners.Count > 0)
+            NPC owner = location.characters.FirstOrDefault(npc => shop.Owners.Any(o => o.Name == npc.Name)
+                && (ownerArea is null || ownerArea.Value.Contains(npc.TilePoint)));
+            if (owner is null && shop.Owners.Count > 0)
             {
                 string message = shop.ClosedMessage ?? "There's nobody at the counter.";
-                if (showClosedMessage is not null) showClosedMessage(message);
-                else Game1.drawObjectDialogue(message);
+                Game1.drawObjectDialogue(message);
                 return false;
             }
             Game1.activeClickableMenu = new ShopMenu(shopId, Internal.ShopBuilder.GetShopStock(shopId, shop), shop.Currency, owner?.Name);
@@ -207,7 +192,7 @@ namespace StardewValley
     public class Game1 : Game
     {
         public const int tileSize = 64, up = 0, right = 1, down = 2, left = 3, realMilliSecondsPerGameTenMinutes = 7000;
-        public const int cursor_default = 0, cursor_wait = 1, cursor_grab = 2, cursor_gamepad_pointer = 44;
+        public const int cursor_default = 0, cursor_gamepad_pointer = 44;
         public static Game1 game1;
         public static LocalizedContentManager content = new();
         public static Farmer player;
@@ -268,14 +253,13 @@ namespace StardewValley
         public static NPC getCharacterFromName(string name, bool mustBeVillager = true, bool includeEventActors = false)
             => AllLocations.SelectMany(l => l.characters).FirstOrDefault(npc => npc.Name == name && (!mustBeVillager || npc.IsVillager));
 
-        public static bool playSound(string cueName, int? pitch = null) => !string.IsNullOrEmpty(cueName);
+        public static bool playSound(string cueName) => !string.IsNullOrEmpty(cueName);
 
         public static void drawObjectDialogue(string dialogue) => activeClickableMenu = new DialogueBox(dialogue);
         public static void exitActiveMenu() => activeClickableMenu = null;
         public static void addHUDMessage(HUDMessage message) => hudMessages.Add(message);
 
         public static Vector2 GlobalToLocal(xTile.Dimensions.Rectangle viewport, Vector2 globalPosition) => new(globalPosition.X - viewport.X, globalPosition.Y - viewport.Y);
-        public static Vector2 GlobalToLocal(Vector2 globalPosition) => GlobalToLocal(viewport, globalPosition);
         public static Rectangle getSourceRectForStandardTileSheet(Texture2D tileSheet, int tilePosition, int width = 16, int height = 16)
         {
             int sheetWidth = tileSheet?.Width > 1 ? tileSheet.Width : 384;
@@ -295,7 +279,7 @@ namespace StardewValley
         }
         private static SpriteBatch spriteBatchForDialogue;
 
-        public static void createItemDebris(Item item, Vector2 pixelOrigin, int direction, GameLocation location = null, int groundLevel = -1, bool flopFish = false)
+        public static void createItemDebris(Item item, Vector2 pixelOrigin, int direction, GameLocation location = null)
             => (location ?? currentLocation)?.debris.Add(new Debris(item, pixelOrigin));
 
         public static void warpCharacter(NPC character, string targetLocationName, Vector2 position) => warpCharacter(character, getLocationFromName(targetLocationName), position);
@@ -323,7 +307,7 @@ namespace StardewValley
 
         public static void enterMine(int whatLevel) => warpFarmer("UndergroundMine" + whatLevel, World.MineEntry.X, World.MineEntry.Y, 2);
 
-        public static void setGraphicsForSeason(bool onLoad = false)
+        public static void setGraphicsForSeason()
         {
             foreach (GameLocation location in locations.Where(l => l.IsOutdoors))
                 location.Map.Properties["Season"] = currentSeason;

@@ -27,7 +27,7 @@ namespace StardewValley.Inventories
 
 namespace StardewValley.Enchantments
 {
-    public abstract class BaseEnchantment { public virtual string GetName() => GetType().Name; }
+    public abstract class BaseEnchantment { }
     public class ReachingToolEnchantment : BaseEnchantment { }
 }
 
@@ -93,21 +93,16 @@ namespace StardewValley.ItemTypeDefinitions
 
 namespace StardewValley
 {
-    public enum StackDrawType { Hide, Draw, HideButShowQuality, Draw_OneInclusive }
+    public enum StackDrawType { Hide, Draw }
 
     public interface ISalable
     {
-        string TypeDefinitionId { get; }
-        string QualifiedItemId { get; }
         string Name { get; }
         string DisplayName { get; }
         int Stack { get; set; }
-        int Quality { get; set; }
         bool IsRecipe { get; set; }
         int maximumStackSize();
-        int addToStack(Item stack);
         bool canStackWith(ISalable other);
-        int salePrice(bool ignoreProfitMargins = false);
         string getDescription();
         ISalable GetSalableInstance();
         void drawInMenu(SpriteBatch spriteBatch, Vector2 location, float scaleSize, float transparency, float layerDepth, StackDrawType drawStackNumber, Color color, bool drawShadow);
@@ -130,7 +125,6 @@ namespace StardewValley
         public string Description { get; set; }
         public string[] Tags { get; set; } = Array.Empty<string>();
         public ModDataDictionary modData { get; } = new();
-        public float specialVariable;
 
         protected void Init(ParsedItemData data)
         {
@@ -207,10 +201,9 @@ namespace StardewValley
 
     public class Object : Item
     {
-        public const int GemCategory = -2, FishCategory = -4, CraftingCategory = -8, MineralsCategory = -12, metalResources = -15,
-            buildingResources = -16, FertilizerCategory = -19, junkCategory = -20, baitCategory = -21, tackleCategory = -22,
-            furnitureCategory = -24, SeedsCategory = -74, VegetableCategory = -75, FruitsCategory = -79, BigCraftableCategory = -9;
-        public const int lowQuality = 0, medQuality = 1, highQuality = 2, bestQuality = 4;
+        public const int FishCategory = -4,
+            FertilizerCategory = -19,
+            furnitureCategory = -24, SeedsCategory = -74;
 
         public readonly NetBool bigCraftable = new();
         public readonly NetVector2 tileLocation = new();
@@ -219,16 +212,15 @@ namespace StardewValley
 
         public Object() { }
 
-        public Object(string itemId, int initialStack, bool isRecipe = false, int price = -1, int quality = 0)
+        public Object(string itemId, int initialStack)
         {
             ParsedItemData data = ItemRegistry.GetDataOrErrorItem(itemId.StartsWith('(') ? itemId : "(O)" + itemId);
             bigCraftable.Value = data.ItemType.Identifier == "(BC)";
             Init(data);
-            Stack = initialStack; IsRecipe = isRecipe; Quality = quality;
-            if (price >= 0) Price = price;
+            Stack = initialStack;
         }
 
-        public Object(Vector2 tileLocation, string itemId, bool isRecipe = false) : this("(BC)" + itemId, 1, isRecipe)
+        public Object(Vector2 tileLocation, string itemId) : this("(BC)" + itemId, 1)
         {
             TileLocation = tileLocation;
         }
@@ -252,7 +244,6 @@ namespace StardewValley
         public const int gateClosedPosition = 0, gateOpenedPosition = 88;
         public readonly NetBool isGate = new();
         public readonly NetInt gatePosition = new();
-        public readonly NetInt health = new(100);
 
         public Fence(Vector2 tileLocation, string itemId, bool isGate) : base(itemId, 1)
         {
@@ -297,8 +288,6 @@ namespace StardewValley
 
         private static readonly ItemTypeDefinition ErrorType = new("(O)", () => new() { ["Error"] = "Error Item/0/0/An item that doesn't exist." }, data => new Object("(O)Error", 1));
         private static readonly ParsedItemData ErrorData = new(ErrorType, "Error", 0, "Error Item", "Error Item", "An item that doesn't exist.", 0, 0, null, null);
-
-        public static IItemDataDefinition GetTypeDefinition(string identifier) => ItemTypes.FirstOrDefault(type => type.Identifier == identifier);
 
         public static bool IsQualifiedItemId(string itemId) => itemId is not null && ItemTypes.Any(type => itemId.StartsWith(type.Identifier, StringComparison.Ordinal));
 
@@ -348,8 +337,8 @@ namespace StardewValley
             return item;
         }
 
-        public static T Create<T>(string itemId, int amount = 1, int quality = 0, bool allowNull = false) where T : Item
-            => (T)Create(itemId, amount, quality, allowNull);
+        public static T Create<T>(string itemId) where T : Item
+            => (T)Create(itemId);
     }
 }
 
@@ -429,7 +418,6 @@ namespace StardewValley.Objects
         public override int maximumStackSize() => 1;
         public static Furniture GetFurnitureInstance(string itemId, Vector2? position = null)
             => ItemRegistry.GetDataOrErrorItem("(F)" + itemId).ContextTags.Contains("tv") ? new TV(itemId, position ?? Vector2.Zero) : new Furniture(itemId, position ?? Vector2.Zero);
-        public Rectangle GetBoundingBox() => new((int)TileLocation.X * 64, (int)TileLocation.Y * 64, 64, 64);
     }
 
     public class TV : Furniture

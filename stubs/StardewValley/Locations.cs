@@ -24,9 +24,6 @@ namespace StardewValley.Buildings
 {
     public class Building
     {
-        public string buildingType;
-        public int tileX, tileY, tilesWide, tilesHigh;
-        public GameLocation GetIndoors() => null;
     }
 }
 
@@ -34,7 +31,7 @@ namespace StardewValley
 {
     public class Warp
     {
-        public Warp(int x, int y, string targetName, int targetX, int targetY, bool flipFarmer = false)
+        public Warp(int x, int y, string targetName, int targetX, int targetY)
         {
             X = x; Y = y; TargetName = targetName; TargetX = targetX; TargetY = targetY;
         }
@@ -74,7 +71,7 @@ namespace StardewValley
     }
 
     [Flags]
-    public enum CollisionMask { None = 0, Buildings = 1, Characters = 2, Farmers = 4, Flooring = 8, Furniture = 16, Objects = 32, TerrainFeatures = 64, LocationSpecific = 128, All = 255 }
+    public enum CollisionMask { None = 0, Buildings = 1, Characters = 2, Farmers = 4, Furniture = 16, Objects = 32, TerrainFeatures = 64, All = 255 }
 
     public class Debris
     {
@@ -103,7 +100,6 @@ namespace StardewValley
         public string DisplayName { get; set; }
         public Map Map { get; set; }
         public bool IsOutdoors { get; set; }
-        public virtual bool IsFarm => false;
         public readonly NetCollection<NPC> characters;
         public readonly OverlaidDictionary objects = new();
         public OverlaidDictionary Objects => objects;
@@ -113,7 +109,6 @@ namespace StardewValley
         public readonly NetCollection<Warp> warps = new();
         public readonly NetPoint orePanPoint = new();
         public readonly List<Debris> debris = new();
-        public ModDataDictionary modData { get; } = new();
         public List<Farmer> farmers => Game1.player?.currentLocation == this ? new List<Farmer> { Game1.player } : new List<Farmer>();
 
         public GameLocation() { characters = new CharacterCollection(this); }
@@ -123,18 +118,17 @@ namespace StardewValley
         public bool isTileOnMap(Vector2 position) => isTileOnMap((int)position.X, (int)position.Y);
         public bool isTileOnMap(int x, int y) => Back?.IsValidTileLocation(x, y) == true;
 
-        public string doesTileHaveProperty(int xTile, int yTile, string propertyName, string layerName, bool ignoreTileSheetProperties = false)
+        public string doesTileHaveProperty(int xTile, int yTile, string propertyName, string layerName)
         {
             Tile tile = Map.GetLayer(layerName)?.Tiles[xTile, yTile];
             if (tile is null) return null;
             if (tile.Properties.TryGetValue(propertyName, out var value)) return value;
-            return !ignoreTileSheetProperties && tile.TileIndexProperties.TryGetValue(propertyName, out value) ? value : null;
+            return tile.TileIndexProperties.TryGetValue(propertyName, out value) ? value : null;
         }
 
-        public bool hasTileAt(Point tile, string layer, string tilesheet = null) => hasTileAt(tile.X, tile.Y, layer, tilesheet);
-        public bool hasTileAt(int x, int y, string layer, string tilesheet = null) => getTileIndexAt(x, y, layer, tilesheet) >= 0;
+        public bool hasTileAt(Point tile, string layer) => hasTileAt(tile.X, tile.Y, layer);
+        public bool hasTileAt(int x, int y, string layer) => getTileIndexAt(x, y, layer) >= 0;
         public int getTileIndexAt(Location p, string layer, string tilesheet = null) => getTileIndexAt(p.X, p.Y, layer, tilesheet);
-        public int getTileIndexAt(Point p, string layer, string tilesheet = null) => getTileIndexAt(p.X, p.Y, layer, tilesheet);
         public int getTileIndexAt(int x, int y, string layer, string tilesheet = null)
         {
             Tile tile = Map.GetLayer(layer)?.Tiles[x, y];
@@ -145,7 +139,7 @@ namespace StardewValley
         {
             Layer target = Map.GetLayer(layer);
             TileSheet sheet = Map.GetTileSheet(tileSheetId) ?? Map.TileSheets[0];
-            var tile = new StaticTile(target, sheet, BlendMode.Alpha, index);
+            var tile = new StaticTile(target, sheet, index);
             if (action is not null) tile.Properties["Action"] = action;
             target.Tiles[tileX, tileY] = tile;
         }
@@ -165,7 +159,7 @@ namespace StardewValley
             return !hasTileAt(x, y, "Buildings") || doesTileHaveProperty(x, y, "Passable", "Buildings") is not null;
         }
 
-        public bool IsTileBlockedBy(Vector2 tile, CollisionMask collisionMask = CollisionMask.All, CollisionMask ignorePassables = CollisionMask.None, bool useFarmerTile = false)
+        public bool IsTileBlockedBy(Vector2 tile, CollisionMask collisionMask = CollisionMask.All, CollisionMask ignorePassables = CollisionMask.None)
         {
             if (collisionMask.HasFlag(CollisionMask.Buildings) && !isTilePassable(tile)) return true;
             if (collisionMask.HasFlag(CollisionMask.Objects) && objects.TryGetValue(tile, out Object obj) && !(ignorePassables.HasFlag(CollisionMask.Objects) && obj.isPassable())) return true;
@@ -218,7 +212,7 @@ namespace StardewValley
                 }
         }
 
-        public Point getWarpPointTo(string location, Character character = null)
+        public Point getWarpPointTo(string location)
             => GetNpcWarps().FirstOrDefault(w => string.Equals(w.TargetName, location, StringComparison.OrdinalIgnoreCase)) is Warp warp ? new Point(warp.X, warp.Y) : Point.Zero;
 
         // A weapon swing: every monster whose box meets the area takes damage and is knocked back; true if any was hit.
@@ -237,9 +231,7 @@ namespace StardewValley
             return hit;
         }
 
-        public NPC getCharacterFromName(string name) => characters.FirstOrDefault(c => c.Name == name);
-
-        public void playSound(string audioName, Vector2? position = null, int? pitch = null) => Game1.playSound(audioName, pitch);
+        public void playSound(string audioName, Vector2? position = null) => Game1.playSound(audioName);
 
         public virtual void resetLocalState() { }
         public virtual void UpdateWhenCurrentLocation(GameTime time) { }
@@ -276,7 +268,7 @@ namespace StardewValley
                     return true;
             if (this is Farm farm)
                 foreach (FarmAnimal animal in farm.Animals.Values)
-                    if (animal.Tile == tile) { animal.pet(who); return true; }
+                    if (animal.Tile == tile) { animal.pet(); return true; }
             if (objects.TryGetValue(tile, out Object obj) && obj.checkForAction(who)) return true;
             if (terrainFeatures.TryGetValue(tile, out TerrainFeature ground) && ground is HoeDirt { crop: { } ripe } soil && ripe.IsReadyToHarvest()
                 && who.addItemToInventoryBool(ItemRegistry.Create("(O)" + ripe.indexOfHarvest.Value)))
@@ -286,7 +278,7 @@ namespace StardewValley
                 return true;
             }
             if (terrainFeatures.TryGetValue(tile, out TerrainFeature feature) && feature is HoeDirt dirt && who.CurrentItem is Object { Category: Object.SeedsCategory or Object.FertilizerCategory } held
-                && dirt.plant(held.QualifiedItemId, who, held.Category == Object.FertilizerCategory))
+                && dirt.plant(held.QualifiedItemId, held.Category == Object.FertilizerCategory))
             {
                 if (--held.Stack <= 0) who.Items[who.CurrentToolIndex] = null;
                 playSound("dirtyHit");
@@ -408,9 +400,7 @@ namespace StardewValley
     {
         public readonly NetDictionary<long, FarmAnimal> animals = new();
         public NetDictionary<long, FarmAnimal> Animals => animals;
-        public readonly List<Buildings.Building> buildings = new();
         public Farm(string name, Map map) : base(name, map) { IsOutdoors = true; }
-        public override bool IsFarm => true;
         public List<FarmAnimal> getAllFarmAnimals() => animals.Values.ToList();
 
         public override void DayUpdate(int dayOfMonth)
@@ -505,7 +495,6 @@ namespace StardewValley.TerrainFeatures
     {
         public GameLocation Location { get; set; }
         public Vector2 Tile { get; set; }
-        public ModDataDictionary modData { get; } = new();
         public virtual bool isPassable(Character c = null) => true;
         public virtual bool performToolAction(Tool t, int damage, Vector2 tileLocation) => false;
         public virtual void dayUpdate() { }
@@ -524,7 +513,7 @@ namespace StardewValley.TerrainFeatures
 
     public class Bush : LargeTerrainFeature
     {
-        public const int smallBush = 0, mediumBush = 1, largeBush = 2, greenTeaBush = 3, walnutBush = 4;
+        public const int mediumBush = 1, largeBush = 2, greenTeaBush = 3, walnutBush = 4;
         public readonly NetInt size = new();
         public readonly NetInt datePlanted = new();
         public float health;
@@ -608,13 +597,12 @@ namespace StardewValley.TerrainFeatures
         public readonly NetRef<Crop> netCrop = new();
         public Crop crop { get => netCrop.Value; set => netCrop.Value = value; }
 
-        public HoeDirt() { }
         public HoeDirt(int startingState, Crop crop) { state.Value = startingState; this.crop = crop; }
 
         // A crop grown on raised seeds (a trellis) blocks the way.
         public override bool isPassable(Character c = null) => crop is null || !crop.raisedSeeds.Value;
 
-        public bool plant(string itemId, Farmer who, bool isFertilizer)
+        public bool plant(string itemId, bool isFertilizer)
         {
             string qualified = ItemRegistry.QualifyItemId(itemId) ?? itemId;
             if (isFertilizer)

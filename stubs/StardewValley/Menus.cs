@@ -21,8 +21,7 @@ namespace StardewValley.Menus
     {
         public Rectangle bounds;
         public string name, label;
-        public Item item;
-        public int myID = -500, upNeighborID = -1, downNeighborID = -1, leftNeighborID = -1, rightNeighborID = -1, region;
+        public int myID = -500, upNeighborID = -1, downNeighborID = -1, leftNeighborID = -1, rightNeighborID = -1;
         public bool fullyImmutable, visible = true;
         public float scale = 1f;
         public ClickableComponent(Rectangle bounds, string name) { this.bounds = bounds; this.name = name; }
@@ -35,25 +34,25 @@ namespace StardewValley.Menus
         public Texture2D texture;
         public Rectangle sourceRect;
         public string hoverText;
-        public ClickableTextureComponent(Rectangle bounds, Texture2D texture, Rectangle sourceRect, float scale, bool drawShadow = false)
-            : this(null, bounds, null, null, texture, sourceRect, scale, drawShadow) { }
-        public ClickableTextureComponent(string name, Rectangle bounds, string label, string hoverText, Texture2D texture, Rectangle sourceRect, float scale, bool drawShadow = false)
+        public ClickableTextureComponent(Rectangle bounds, Texture2D texture, Rectangle sourceRect, float scale)
+            : this(null, bounds, null, null, texture, sourceRect, scale) { }
+        public ClickableTextureComponent(string name, Rectangle bounds, string label, string hoverText, Texture2D texture, Rectangle sourceRect, float scale)
             : base(bounds, name, label)
         {
             this.texture = texture; this.sourceRect = sourceRect; this.scale = scale; this.hoverText = hoverText;
         }
         public void draw(SpriteBatch b) => draw(b, Color.White, 0.86f + bounds.Y / 20000f);
-        public void draw(SpriteBatch b, Color c, float layerDepth, int frameOffset = 0, int xOffset = 0, int yOffset = 0)
+        public void draw(SpriteBatch b, Color c, float layerDepth)
         {
             if (!visible || texture is null) return;
-            b.Draw(texture, new Vector2(bounds.X + xOffset, bounds.Y + yOffset), sourceRect, c, 0f, Vector2.Zero, scale, SpriteEffects.None, layerDepth);
+            b.Draw(texture, new Vector2(bounds.X, bounds.Y), sourceRect, c, 0f, Vector2.Zero, scale, SpriteEffects.None, layerDepth);
         }
     }
 
     public abstract class IClickableMenu
     {
         public delegate void onExit();
-        public const int borderWidth = 40, spaceToClearTopBorder = 96, spaceToClearSideBorder = 16;
+        public const int borderWidth = 40;
         public int xPositionOnScreen, yPositionOnScreen, width, height;
         public onExit exitFunction;
         public ClickableTextureComponent upperRightCloseButton;
@@ -137,7 +136,7 @@ namespace StardewValley.Menus
             }
         }
 
-        public static void drawToolTip(SpriteBatch b, string hoverText, string hoverTitle, Item hoveredItem, bool heldItem = false, int healAmountToDisplay = -1, int currencySymbol = 0, string extraItemToShowIndex = null, int extraItemToShowAmount = -1, int moneyAmountToShowAtBottom = -1)
+        public static void drawToolTip(SpriteBatch b, string hoverText, string hoverTitle, Item hoveredItem, bool heldItem = false, int healAmountToDisplay = -1, int moneyAmountToShowAtBottom = -1)
             => drawHoverText(b, new StringBuilder(hoverText ?? ""), Game1.smallFont, heldItem ? 40 : 0, heldItem ? 40 : 0, moneyAmountToShowAtBottom, hoverTitle, healAmountToDisplay, null, hoveredItem);
 
         public void drawMouse(SpriteBatch b)
@@ -157,11 +156,9 @@ namespace StardewValley.Menus
         public IList<Item> actualInventory;
         public highlightThisItem highlightMethod;
         public int capacity, rows;
-        public bool playerInventory;
 
-        public InventoryMenu(int xPosition, int yPosition, bool playerInventory, IList<Item> actualInventory = null, highlightThisItem highlightMethod = null, int capacity = -1, int rows = 3, int horizontalGap = 0, int verticalGap = 0, bool drawSlots = true)
+        public InventoryMenu(int xPosition, int yPosition, bool playerInventory, IList<Item> actualInventory = null, highlightThisItem highlightMethod = null, int capacity = -1, int rows = 3, int horizontalGap = 0, int verticalGap = 0)
         {
-            this.playerInventory = playerInventory;
             this.actualInventory = actualInventory ?? Game1.player.Items;
             this.highlightMethod = highlightMethod ?? highlightAllItems;
             this.capacity = capacity == -1 ? (playerInventory ? Game1.player.MaxItems : 36) : capacity;
@@ -213,7 +210,7 @@ namespace StardewValley.Menus
         }
 
         // Takes one from the clicked stack onto the held item.
-        public Item rightClick(int x, int y, Item toAddTo, bool playSound = true, bool onlyCheckToolAttachments = false)
+        public Item rightClick(int x, int y, Item toAddTo)
         {
             int index = getInventoryPositionOfClick(x, y);
             Item current = index < 0 ? null : SlotItem(index);
@@ -227,7 +224,7 @@ namespace StardewValley.Menus
             return toAddTo;
         }
 
-        public Item hover(int x, int y, Item heldItem)
+        public Item hover(int x, int y)
         {
             int index = getInventoryPositionOfClick(x, y);
             return index < 0 ? null : SlotItem(index);
@@ -274,7 +271,7 @@ namespace StardewValley.Menus
 
         public override void performHoverAction(int x, int y)
         {
-            hoveredItem = inventory.hover(x, y, heldItem);
+            hoveredItem = inventory.hover(x, y);
             hoverText = hoveredItem?.getDescription() ?? "";
             hoverTitle = hoveredItem?.DisplayName ?? "";
         }
@@ -293,7 +290,7 @@ namespace StardewValley.Menus
     public class ItemGrabMenu : MenuWithInventory
     {
         public delegate void behaviorOnItemSelect(Item item, Farmer who);
-        public const int source_none = 0, source_chest = 1, source_gift = 2, source_fishingChest = 3, specialButton_junimotoggle = 1;
+        public const int source_none = 0, source_chest = 1, source_fishingChest = 3;
         public InventoryMenu ItemsToGrabMenu;
         public int source;
         public object context;
@@ -312,7 +309,7 @@ namespace StardewValley.Menus
             ItemsToGrabMenu = new InventoryMenu(xPositionOnScreen + 32, yPositionOnScreen + 32, false, inventory, highlightFunction, Math.Max(36, inventory.Count));
         }
 
-        public ItemGrabMenu setEssential(bool essential, bool superEssential = false)
+        public ItemGrabMenu setEssential(bool essential)
         {
             this.essential = essential;
             return this;
@@ -372,12 +369,12 @@ namespace StardewValley.Menus
             int grab = ItemsToGrabMenu.getInventoryPositionOfClick(x, y);
             if (grab >= 0)
             {
-                heldItem = ItemsToGrabMenu.rightClick(x, y, heldItem, playSound);
+                heldItem = ItemsToGrabMenu.rightClick(x, y, heldItem);
                 if (heldItem is not null) behaviorOnItemGrab?.Invoke(heldItem, Game1.player);
                 return;
             }
             if (inventory.getInventoryPositionOfClick(x, y) >= 0)
-                heldItem = inventory.rightClick(x, y, heldItem, playSound);
+                heldItem = inventory.rightClick(x, y, heldItem);
         }
 
         public override void receiveKeyPress(Keys key)
@@ -388,7 +385,7 @@ namespace StardewValley.Menus
         public override void performHoverAction(int x, int y)
         {
             base.performHoverAction(x, y);
-            Item grabHover = ItemsToGrabMenu.hover(x, y, heldItem);
+            Item grabHover = ItemsToGrabMenu.hover(x, y);
             if (grabHover is null) return;
             hoveredItem = grabHover;
             hoverText = grabHover.getDescription();
@@ -470,11 +467,11 @@ namespace StardewValley.Menus
         }
 
         public override void receiveRightClick(int x, int y, bool playSound = true)
-            => Game1.player.CursorSlotItem = inventory.rightClick(x, y, Game1.player.CursorSlotItem, playSound);
+            => Game1.player.CursorSlotItem = inventory.rightClick(x, y, Game1.player.CursorSlotItem);
 
         public override void performHoverAction(int x, int y)
         {
-            hoveredItem = inventory.hover(x, y, Game1.player.CursorSlotItem)
+            hoveredItem = inventory.hover(x, y)
                 ?? equipmentIcons.Where(icon => icon.containsPoint(x, y)).Select(icon => Equipped(icon.name)).FirstOrDefault();
             hoverText = hoveredItem?.getDescription() ?? "";
             hoverTitle = hoveredItem?.DisplayName ?? "";
@@ -498,14 +495,13 @@ namespace StardewValley.Menus
 
     public class GameMenu : IClickableMenu
     {
-        public const int inventoryTab = 0;
         public readonly List<IClickableMenu> pages = new();
         public int currentTab;
 
-        public GameMenu(bool playOpeningSound = true) : base(Game1.uiViewport.Width / 2 - 416, Game1.uiViewport.Height / 2 - 320, 832, 640, true)
+        public GameMenu() : base(Game1.uiViewport.Width / 2 - 416, Game1.uiViewport.Height / 2 - 320, 832, 640, true)
         {
             pages.Add(new InventoryPage(xPositionOnScreen, yPositionOnScreen, width, height));
-            if (playOpeningSound) Game1.playSound("bigSelect");
+            Game1.playSound("bigSelect");
         }
 
         public IClickableMenu GetCurrentPage() => pages[currentTab];
@@ -668,7 +664,7 @@ namespace StardewValley.Menus
         public override void performHoverAction(int x, int y)
         {
             int index = ClickedRow(x, y);
-            hoveredItem = index >= 0 ? forSale[index] : inventory.hover(x, y, heldItem as Item);
+            hoveredItem = index >= 0 ? forSale[index] : inventory.hover(x, y);
             hoverText = hoveredItem?.getDescription() ?? "";
         }
 
@@ -714,7 +710,7 @@ namespace StardewValley.Menus
             this.dialogues.AddRange(dialogues.Count > 0 ? dialogues : new List<string> { "" });
         }
 
-        public DialogueBox(string dialogue, Response[] responses, int width = 1200) : this(dialogue)
+        public DialogueBox(string dialogue, Response[] responses) : this(dialogue)
         {
             isQuestion = true;
             this.responses.AddRange(responses);
@@ -793,16 +789,15 @@ namespace StardewValley.Menus
         public string whichFish;
         public float fishSize, difficulty, bobberPosition = 500f, bobberTargetPosition = 500f, bobberBarPos, bobberBarSpeed, distanceFromCatching = 0.3f,
             treasurePosition, treasureCatchLevel;
-        public int bobberBarHeight, fishQuality, pressTicks;
-        public bool treasure, treasureCaught, perfect = true, handledFishResult, isBossFish;
+        public int bobberBarHeight, pressTicks;
+        public bool treasure, treasureCaught, perfect = true, handledFishResult;
 
-        public BobberBar(string whichFish, float fishSize, bool treasure, List<string> bobbers, string setFlagOnCatch, bool isBossFish, string baitID = "", bool goldenTreasure = false)
+        public BobberBar(string whichFish, float fishSize, bool treasure)
             : base(Game1.uiViewport.Width / 2 - 48, Game1.uiViewport.Height / 2 - 300, 96, 636)
         {
             this.whichFish = whichFish;
             this.fishSize = fishSize;
             this.treasure = treasure;
-            this.isBossFish = isBossFish;
             difficulty = Math.Clamp(ItemRegistry.GetDataOrErrorItem(whichFish).Price / 4f, 15f, 90f);
             bobberBarHeight = 96 + Game1.player.FishingLevel * 8;
             bobberBarPos = bobberTrackHeight - bobberBarHeight;
@@ -840,7 +835,7 @@ namespace StardewValley.Menus
             if (Game1.activeClickableMenu == this) Game1.activeClickableMenu = null;
             if (Game1.player.CurrentTool is not FishingRod rod) return;
             if (caught)
-                rod.pullFishFromWater(whichFish, (int)fishSize, perfect ? 1 : 0, (int)difficulty, treasureCaught, perfect, false, null, isBossFish, 1);
+                rod.pullFishFromWater(whichFish, (int)fishSize, perfect ? 1 : 0, treasureCaught, 1);
             else
             {
                 Game1.playSound("fishEscape");

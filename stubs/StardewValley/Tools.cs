@@ -11,7 +11,6 @@ namespace StardewValley
     {
         public readonly List<BaseEnchantment> enchantments = new();
         public int UpgradeLevel { get; set; }
-        public string BaseName { get; set; }
         public override string TypeDefinitionId => "(T)";
         public override int maximumStackSize() => 1;
         public override int sellToStorePrice(long specificPlayerID = -1) => Price / 2;
@@ -20,7 +19,6 @@ namespace StardewValley
         protected Tool(string itemId)
         {
             Init(ItemRegistry.GetDataOrErrorItem("(T)" + itemId));
-            BaseName = Name;
             Category = -99;
             string[] tags = GetItemData().ContextTags;
             UpgradeLevel = tags.Length > 1 && int.TryParse(tags[1], out int level) ? level : 0;
@@ -187,9 +185,7 @@ namespace StardewValley.Tools
         public float timeUntilFishingBite = -1f, timeUntilFishingNibbleDone = -1f, fishingBiteAccumulator, fishingNibbleAccumulator;
         public Vector2 bobber;
         public bool isFirstCast = true;
-        public List<Item> treasureItems;
 
-        public FishingRod() : this("BambooPole") { }
         public FishingRod(string itemId) : base(itemId) { }
 
         public bool inUse() => isFishing || isNibbling || isReeling || fishCaught || showingTreasure;
@@ -278,16 +274,16 @@ namespace StardewValley.Tools
                 if (fish.Category == Object.FishCategory)
                 {
                     bool treasure = Game1.random.NextDouble() < 0.15 + who.FishingLevel * 0.005;
-                    Game1.activeClickableMenu = new BobberBar(fish.QualifiedItemId, Game1.random.Next(5, 30), treasure, new List<string>(), null, false);
+                    Game1.activeClickableMenu = new BobberBar(fish.QualifiedItemId, Game1.random.Next(5, 30), treasure);
                 }
                 else
-                    pullFishFromWater(fish.QualifiedItemId, -1, 0, 0, false, false, false, null, false, fish.Stack);
+                    pullFishFromWater(fish.QualifiedItemId, -1, 0, false, fish.Stack);
                 return;
             }
             if (isFishing && !isReeling) doneFishing(who);
         }
 
-        public void pullFishFromWater(string fishId, int fishSize, int fishQuality, int fishDifficulty, bool treasureCaught, bool wasPerfect, bool fromFishPond, string setFlagOnCatch, bool isBossFish, int numCaught)
+        public void pullFishFromWater(string fishId, int fishSize, int fishQuality, bool treasureCaught, int numCaught)
         {
             whichFish = fishId;
             this.fishSize = fishSize;
@@ -310,12 +306,11 @@ namespace StardewValley.Tools
             bool added = who.addItemToInventoryBool(fish);
             var chest = new List<Item>();
             if (!added) chest.Add(fish);
-            if (treasureCaught) chest.AddRange(GetTreasure(who));
+            if (treasureCaught) chest.AddRange(GetTreasure());
             treasureCaught = false;
             if (chest.Count > 0 && !endOfNight)
             {
                 showingTreasure = true;
-                treasureItems = chest;
                 var menu = new ItemGrabMenu(chest, this);
                 menu.setEssential(true);
                 Game1.activeClickableMenu = menu;
@@ -326,7 +321,7 @@ namespace StardewValley.Tools
             doneFishing(who);
         }
 
-        private static List<Item> GetTreasure(Farmer who)
+        private static List<Item> GetTreasure()
         {
             Random r = Game1.random;
             var items = new List<Item>();

@@ -35,8 +35,6 @@ namespace xTile.Tiles
     using xTile.Layers;
     using xTile.ObjectModel;
 
-    public enum BlendMode { Alpha, Additive }
-
     public sealed class TileSheet
     {
         public string Id { get; }
@@ -56,7 +54,7 @@ namespace xTile.Tiles
 
     public sealed class StaticTile : Tile
     {
-        public StaticTile(Layer layer, TileSheet tileSheet, BlendMode blendMode, int tileIndex) : base(layer, tileSheet) { TileIndex = tileIndex; }
+        public StaticTile(Layer layer, TileSheet tileSheet, int tileIndex) : base(layer, tileSheet) { TileIndex = tileIndex; }
         public override int TileIndex { get; set; }
     }
 
@@ -69,7 +67,6 @@ namespace xTile.Tiles
             get => x >= 0 && y >= 0 && x < Tiles.GetLength(0) && y < Tiles.GetLength(1) ? Tiles[x, y] : null;
             set => Tiles[x, y] = value;
         }
-        public Tile this[xTile.Dimensions.Location p] { get => this[p.X, p.Y]; set => this[p.X, p.Y] = value; }
     }
 }
 
@@ -89,7 +86,6 @@ namespace xTile.Layers
         public int LayerWidth { get; }
         public int LayerHeight { get; }
         public TileArray Tiles { get; }
-        public IPropertyCollection Properties { get; } = new PropertyCollection();
         public bool IsValidTileLocation(int x, int y) => x >= 0 && y >= 0 && x < LayerWidth && y < LayerHeight;
     }
 }

@@ -101,7 +101,6 @@ namespace StardewModdingAPI.Framework
 
         public void Tick(GameTime time)
         {
-            Events.Raise(nameof(Events.UpdateTicking), new UpdateTickingEventArgs(ticks + 1));
             if (Context.IsWorldReady)
             {
                 Game1.UpdateGame(time);
@@ -113,17 +112,16 @@ namespace StardewModdingAPI.Framework
                 }
                 if (Game1.timeOfDay != lastTime)
                 {
-                    int old = lastTime;
                     lastTime = Game1.timeOfDay;
-                    Events.Raise(nameof(Events.TimeChanged), new TimeChangedEventArgs(old, lastTime));
+                    Events.Raise(nameof(Events.TimeChanged), new TimeChangedEventArgs(lastTime));
                 }
                 if (Game1.DayEndRequested)
                     EndDay();
             }
             ticks++;
-            Events.Raise(nameof(Events.UpdateTicked), new UpdateTickedEventArgs(ticks));
+            Events.Raise(nameof(Events.UpdateTicked), new UpdateTickedEventArgs());
             if (ticks % 60 == 0)
-                Events.Raise(nameof(Events.OneSecondUpdateTicked), new OneSecondUpdateTickedEventArgs(ticks));
+                Events.Raise(nameof(Events.OneSecondUpdateTicked), new OneSecondUpdateTickedEventArgs());
         }
 
         public void EndDay()
@@ -184,14 +182,12 @@ namespace StardewModdingAPI.Framework
     {
         public CursorPosition(int x, int y)
         {
-            ScreenPixels = new Vector2(x, y);
             Tile = new Vector2((x + Game1.viewport.X) / Game1.tileSize, (y + Game1.viewport.Y) / Game1.tileSize);
             Vector2 player = Game1.player?.Tile ?? Tile;
             GrabTile = Math.Abs(Tile.X - player.X) <= 1 && Math.Abs(Tile.Y - player.Y) <= 1 ? Tile
                 : player + Game1.player.FacingDirection switch { 0 => new Vector2(0, -1), 1 => new Vector2(1, 0), 2 => new Vector2(0, 1), _ => new Vector2(-1, 0) };
         }
 
-        public Vector2 ScreenPixels { get; }
         public Vector2 Tile { get; }
         public Vector2 GrabTile { get; }
     }
