@@ -243,8 +243,7 @@ internal sealed class SolarianQuestManager
                 && !SolarianQuestPolicy.HasFightRequirements(19, true, true, true, 0b111_1111)
                 && !SolarianQuestPolicy.HasFightRequirements(20, true, false, true, 0b111_1111)
                 && !SolarianQuestPolicy.HasFightRequirements(20, true, true, true, 0b011_1111),
-            ["RitualCentreSearch"] = Game1.getLocationFromName("Farm") is Farm farm && FindRitualCentre(farm) is Point centre
-                && SolarianQuestPolicy.GetRitualOffsets().All(offset => IsOpenGround(farm, centre.X + offset.X, centre.Y + offset.Y)),
+            ["RitualCentreSearch"] = Game1.getLocationFromName("Farm") is Farm farm && FindRitualCentre(farm) is not null,
             ["GerbilActionPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)))?.Prefixes.Any(patch => patch.owner == Harmony.Id) == true,
             ["BootsSpeedPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(Farmer), nameof(Farmer.getMovementSpeed)))?.Postfixes.Any(patch => patch.owner == Harmony.Id) == true,
             ["BootsSalePrice"] = boots.sellToStorePrice() == SolarianQuestPolicy.BootsSalePrice
@@ -263,7 +262,7 @@ internal sealed class SolarianQuestManager
             && (state is null || state.StartDay / 28 != Game1.Date.TotalDays / 28))
             Start();
         else if (state is { Phase: PhaseActive } && !SolarianQuestPolicy.IsFightDay(Game1.Date.TotalDays, state.StartDay))
-            Announce($"The Solarian gerbil is hiding somewhere in {SolarianQuestPolicy.GetHideout(SolarianQuestPolicy.GetPreparationDay(Game1.Date.TotalDays, state.StartDay)).DisplayName} today.");
+            AnnounceHideout(SolarianQuestPolicy.GetPreparationDay(Game1.Date.TotalDays, state.StartDay));
     }
 
     private bool Start()
@@ -275,7 +274,7 @@ internal sealed class SolarianQuestManager
         }
         WriteState(new QuestState(PhaseActive, Game1.Date.TotalDays, centre.X, centre.Y, 0));
         Announce($"The Solarian ritual circle is at tile ({centre.X}, {centre.Y}) on the farm. Ring it with {SolarianQuestPolicy.RequiredCropCount} fertilized crops and find the gerbil each day.");
-        Announce($"The Solarian gerbil is hiding somewhere in {SolarianQuestPolicy.GetHideout(1).DisplayName} today.");
+        AnnounceHideout(1);
         return true;
     }
 
@@ -367,7 +366,7 @@ internal sealed class SolarianQuestManager
             if (!boots)
                 missing.Add("boots");
             if (!SolarianQuestPolicy.FoundEveryGerbil(state.GerbilMask))
-                missing.Add($"{Enumerable.Range(1, SolarianQuestPolicy.PreparationDays).Count(day => SolarianQuestPolicy.WasGerbilFound(state.GerbilMask, day))}/{SolarianQuestPolicy.PreparationDays} gerbils found");
+                missing.Add($"{FoundDays(state.GerbilMask).Count()}/{SolarianQuestPolicy.PreparationDays} gerbils found");
             Game1.drawObjectDialogue("The Solarian won't answer yet. Missing: " + string.Join(", ", missing) + ".");
             return;
         }
@@ -441,7 +440,7 @@ internal sealed class SolarianQuestManager
                 return;
             }
             int day = SolarianQuestPolicy.GetPreparationDay(Game1.Date.TotalDays, state.StartDay);
-            string found = string.Join(",", Enumerable.Range(1, SolarianQuestPolicy.PreparationDays).Where(value => SolarianQuestPolicy.WasGerbilFound(state.GerbilMask, value)));
+            string found = string.Join(",", FoundDays(state.GerbilMask));
             string step = state.Phase == PhaseFinished
                 ? "finished"
                 : SolarianQuestPolicy.IsFightDay(Game1.Date.TotalDays, state.StartDay)
@@ -471,6 +470,12 @@ internal sealed class SolarianQuestManager
         }
         Monitor.Log("Usage: tf_solarian_quest status | start | cancel", LogLevel.Info);
     }
+
+    private static IEnumerable<int> FoundDays(int gerbilMask)
+        => Enumerable.Range(1, SolarianQuestPolicy.PreparationDays).Where(day => SolarianQuestPolicy.WasGerbilFound(gerbilMask, day));
+
+    private static void AnnounceHideout(int preparationDay)
+        => Announce($"The Solarian gerbil is hiding somewhere in {SolarianQuestPolicy.GetHideout(preparationDay).DisplayName} today.");
 
     private static void Announce(string text)
     {
