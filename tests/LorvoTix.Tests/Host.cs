@@ -1,6 +1,9 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
+using HarmonyLib;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using StardewModdingAPI;
 using StardewModdingAPI.Framework;
@@ -118,6 +121,34 @@ public sealed class Host : IDisposable
             Game1.warpFarmer(location, tile.X, tile.Y, facing);
             Tick();
         });
+    }
+
+    /// <summary>
+    /// Runs the host's draw (world, HUD, menus, chat) and returns the text it drew with each
+    /// text's position. With no graphics device in the tests, every SpriteBatch draw call is
+    /// recorded instead of sent to a device.
+    /// </summary>
+    public List<(string Text, Vector2 Position)> Draw()
+    {
+        Drawn.Clear();
+        if (DrawPatches.Count == 0)
+        {
+            var harmony = new Harmony("tests.drawing");
+            foreach (MethodInfo method in typeof(SpriteBatch).GetMethods().Where(m => m.Name is "Draw" or "DrawString"))
+                DrawPatches.Add(harmony.Patch(method, prefix: new HarmonyMethod(typeof(Host), nameof(Record))));
+        }
+        Core.Draw((SpriteBatch)RuntimeHelpers.GetUninitializedObject(typeof(SpriteBatch)));
+        return Drawn.ToList();
+    }
+
+    private static readonly List<MethodInfo> DrawPatches = new();
+    private static readonly List<(string Text, Vector2 Position)> Drawn = new();
+
+    private static bool Record(object[] __args)
+    {
+        if (__args[1] is string or StringBuilder)
+            Drawn.Add((__args[1].ToString(), (Vector2)__args[2]));
+        return false;
     }
 
     public void Dispose()
