@@ -388,7 +388,11 @@ namespace StardewValley
                 Game1.warpFarmer(warp.TargetName, warp.TargetX, warp.TargetY, FacingDirection);
         }
 
-        public override void draw(SpriteBatch b) => FarmerRenderer.draw(b, this, Position, Math.Max(0f, StandingPixel.Y / 10000f + 0.0001f));
+        public override void draw(SpriteBatch b)
+        {
+            FarmerRenderer.draw(b, this, Position, Math.Max(0f, StandingPixel.Y / 10000f + 0.0001f));
+            (CurrentTool as FishingRod)?.draw(b, this);
+        }
     }
 
     public class FarmerTeam

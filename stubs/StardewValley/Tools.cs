@@ -1,5 +1,6 @@
 // Stands in for the game's tools: axe, hoe, watering can, sword, panning pan and fishing rod with their use animations, bites, catches and treasure.
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using StardewValley.Enchantments;
 using StardewValley.ItemTypeDefinitions;
 using StardewValley.Menus;
@@ -333,6 +334,16 @@ namespace StardewValley.Tools
                 items.Add(ItemRegistry.Create(id, id is "(O)60" or "(O)62" ? 1 : r.Next(2, 6)));
             }
             return items;
+        }
+
+        // While the line is out: the line from the farmer's hands to the bobber, and a marker over the farmer while a fish bites.
+        public void draw(SpriteBatch b, Farmer who)
+        {
+            if (!isFishing || fishCaught || Game1.staminaRect is null) return;
+            Vector2 hands = Game1.GlobalToLocal(Game1.viewport, who.Position + new Vector2(32f, -16f)), end = Game1.GlobalToLocal(Game1.viewport, bobber), line = end - hands;
+            b.Draw(Game1.staminaRect, hands, null, Color.White, MathF.Atan2(line.Y, line.X), Vector2.Zero, new Vector2(line.Length(), 2f), SpriteEffects.None, 0.99f);
+            b.Draw(Game1.staminaRect, new Rectangle((int)end.X - 8, (int)end.Y - 8, 16, 16), null, Color.Red, 0f, Vector2.Zero, SpriteEffects.None, 0.99f);
+            if (isNibbling) b.Draw(Game1.staminaRect, new Rectangle((int)hands.X - 8, (int)hands.Y - 136, 16, 40), null, Color.Yellow, 0f, Vector2.Zero, SpriteEffects.None, 1f);
         }
 
         public void doneFishing(Farmer who, bool consumeBaitAndTackle = false)
