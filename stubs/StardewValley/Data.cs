@@ -127,12 +127,12 @@ namespace StardewValley
 
         public static readonly Dictionary<string, string> Shirts = new()
         {
-            ["1000"] = "Plain Shirt/50/-100/A simple shirt.", ["1001"] = "Solar Shirt/500/-100/A shirt that glows like the sun.",
+            ["1000"] = "Plain Shirt/50/-100/A simple shirt.",
         };
 
         public static readonly Dictionary<string, string> Pants = new()
         {
-            ["0"] = "Farmer Pants/50/-100/Sturdy work pants.", ["1"] = "Solar Pants/500/-100/Pants that glow like the sun.",
+            ["0"] = "Farmer Pants/50/-100/Sturdy work pants.",
         };
 
         // Boots: the tags are "defense immunity".
@@ -140,7 +140,6 @@ namespace StardewValley
         {
             ["504"] = "Sneakers/100/-97/A little flimsy./1 0", ["505"] = "Rubber Boots/200/-97/Protection from the elements./0 1",
             ["506"] = "Leather Boots/250/-97/The leather is very supple./1 1", ["513"] = "Space Boots/800/-97/An iridium sole./4 4",
-            ["SolarBoots"] = "Solar Boots/250000/-97/Boots that move like sunlight./5 5",
         };
 
         public static readonly Dictionary<string, string> Furniture = new()
