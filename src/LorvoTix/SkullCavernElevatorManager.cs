@@ -303,7 +303,7 @@ internal sealed class SkullCavernElevatorManager {
 		return new Dictionary<string, bool> {
 			["MineResetPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(MineShaft), nameof(MineShaft.resetLocalState)))?.Postfixes.Any(patch => patch.owner == Harmony.Id) == true,
 			["MineActionPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(MineShaft), nameof(MineShaft.checkAction)))?.Prefixes.Any(patch => patch.owner == Harmony.Id) == true,
-			["LocationActionPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)))?.Prefixes.Any(patch => patch.owner == Harmony.Id) == true,
+			["LocationActionPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)))?.Prefixes.Any(patch => patch.owner == Harmony.Id && patch.PatchMethod.DeclaringType == typeof(SkullCavernElevatorManager)) == true,
 			["LocationDrawPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.draw), new[] { typeof(SpriteBatch) }))?.Postfixes.Any(patch => patch.owner == Harmony.Id) == true,
 			["CheckpointRounding"] = CheckpointForDisplayedFloor(23) == 20 && CheckpointForDisplayedFloor(25) == 25 && CheckpointForDisplayedFloor(4) == 0,
 			["FloorToMineLevel"] = ToMineLevel(1) == 121 && ToMineLevel(25) == 145,
@@ -345,7 +345,7 @@ internal sealed class SkullCavernElevatorMenu : IClickableMenu {
 		: base(0, 0, 0, 0, true) {
 		Title = translation.Get("elevator.title");
 		int floors = checkpoint / 5;
-		width = Math.Max(3, Math.Min(floors, Columns)) * ButtonSpacing + borderWidth * 2;
+		width = Math.Max(Math.Max(3, Math.Min(floors, Columns)) * ButtonSpacing, (int)Game1.dialogueFont.MeasureString(Title).X) + borderWidth * 2;
 		height = (floors + Columns - 1) / Columns * ButtonSpacing + ButtonSpacing + borderWidth * 2;
 		xPositionOnScreen = Game1.uiViewport.Width / 2 - width / 2;
 		yPositionOnScreen = Game1.uiViewport.Height / 2 - height / 2;

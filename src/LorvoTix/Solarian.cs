@@ -244,7 +244,7 @@ internal sealed class SolarianQuestManager
                 && !SolarianQuestPolicy.HasFightRequirements(20, true, false, true, 0b111_1111)
                 && !SolarianQuestPolicy.HasFightRequirements(20, true, true, true, 0b011_1111),
             ["RitualCentreSearch"] = Game1.getLocationFromName("Farm") is Farm farm && FindRitualCentre(farm) is not null,
-            ["GerbilActionPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)))?.Prefixes.Any(patch => patch.owner == Harmony.Id) == true,
+            ["GerbilActionPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction)))?.Prefixes.Any(patch => patch.owner == Harmony.Id && patch.PatchMethod.DeclaringType == typeof(SolarianQuestManager)) == true,
             ["BootsSpeedPatch"] = Harmony.GetPatchInfo(AccessTools.Method(typeof(Farmer), nameof(Farmer.getMovementSpeed)))?.Postfixes.Any(patch => patch.owner == Harmony.Id) == true,
             ["BootsSalePrice"] = boots.sellToStorePrice() == SolarianQuestPolicy.BootsSalePrice
         };
@@ -252,6 +252,8 @@ internal sealed class SolarianQuestManager
 
     private void OnDayStarted(object? sender, DayStartedEventArgs e)
     {
+        // An unbeaten boss leaves with the day, so the next fight-day visit summons only one.
+        Boss?.currentLocation?.characters.Remove(Boss);
         Boss = null;
         if (!Context.IsMainPlayer)
             return;
