@@ -34,10 +34,7 @@ internal static class ModuleHelperProxy
             if (method.Name != nameof(IModRegistry.GetApi))
                 return method.Invoke(helper.ModRegistry, args);
             if (hosted is not null)
-            {
-                object? api = hosted.GetApi();
-                return !method.IsGenericMethod || method.ReturnType.IsInstanceOfType(api) ? api : null;
-            }
+                return MapApi(hosted.GetApi(), method);
             object? result = method.Invoke(helper.ModRegistry, args);
             return result is not null && method.IsGenericMethod && id.Equals(HostedModuleGmcmProxy.GenericModConfigMenuId, StringComparison.OrdinalIgnoreCase)
                 ? HostedModuleGmcmProxy.Wrap(result, method.GetGenericArguments()[0], manifest, moduleKey)
@@ -53,6 +50,23 @@ internal static class ModuleHelperProxy
             nameof(IModHelper.WriteConfig) => JsonMethod(nameof(IDataHelper.WriteJsonFile), method.GetGenericArguments()[0]).Invoke(data, new[] { "config.json", args[0] }),
             _ => method.Invoke(helper, args)
         });
+    }
+
+    /// <summary>
+    /// A typed lookup maps the API onto the caller's interface by method name and parameter types,
+    /// as the loader does; null when the API lacks one of the interface's methods.
+    /// </summary>
+    private static object? MapApi(object? api, MethodInfo lookup)
+    {
+        if (api is null || !lookup.IsGenericMethod || lookup.ReturnType.IsInstanceOfType(api))
+            return api;
+        Dictionary<MethodInfo, MethodInfo?> targets = lookup.ReturnType.GetMethods()
+            .ToDictionary(method => method, method => api.GetType().GetMethod(method.Name, method.GetParameters().Select(parameter => parameter.ParameterType).ToArray()));
+        if (targets.ContainsValue(null))
+            return null;
+        Func<MethodInfo, object?[], object?> handler = (method, args) => targets[method]!.Invoke(api, args);
+        return typeof(ModuleHelperProxy).GetMethod(nameof(Forward), BindingFlags.NonPublic | BindingFlags.Static)!
+            .MakeGenericMethod(lookup.ReturnType).Invoke(null, new object[] { handler });
     }
 
     private static object ReadConfig(IDataHelper data, Type model)
