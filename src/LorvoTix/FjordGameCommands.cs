@@ -179,9 +179,9 @@ internal sealed class FjordGameCommands(IMonitor monitor)
         if (!TryRequiredInt(args, 600, 2600, "world_settime <0600-2600>", out int time)
             || time != 2600 && (time % 100 >= 60 || time % 10 != 0))
         {
-            // A range or format failure from TryRequiredInt already printed the basic usage. Only
-            // an in-range number with bad minutes gets the ten-minute hint.
-            if (args.Length == 1 && int.TryParse(args[0], out int _)) Usage("world_settime <0600-2600>, in ten-minute increments");
+            // A range or format failure from TryRequiredInt already printed the basic usage and
+            // left time at 0. Only an in-range number with bad minutes gets the ten-minute hint.
+            if (time != 0) Usage("world_settime <0600-2600>, in ten-minute increments");
             return;
         }
 
