@@ -97,14 +97,14 @@ public sealed class Host : IDisposable
         => typeof(Keyboard).GetMethod("SetKeys", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { keys.ToList() });
 
     /// <summary>
-    /// Remembers what tests change (date, time, money, backpack, hat, place) and puts it back on
+    /// Remembers what tests change (date, time, money, backpack, clothes, place) and puts it back on
     /// dispose, so tests sharing the one world don't depend on their order.
     /// </summary>
     public IDisposable Keep()
     {
         Farmer player = Game1.player;
         var items = player.Items.ToList();
-        var (maxItems, money, hat) = (player.MaxItems, player.Money, player.hat.Value);
+        var (maxItems, money, hat, shirt, pants, boots) = (player.MaxItems, player.Money, player.hat.Value, player.shirtItem.Value, player.pantsItem.Value, player.boots.Value);
         var (day, time, season, year, daysPlayed) = (Game1.dayOfMonth, Game1.timeOfDay, Game1.currentSeason, Game1.year, Game1.stats.DaysPlayed);
         var (location, tile, facing) = (player.currentLocation.Name, player.TilePoint, player.FacingDirection);
         return new Restore(() =>
@@ -116,7 +116,7 @@ public sealed class Host : IDisposable
             (player.movementDirection, player.TemporaryItem, player.CursorSlotItem) = (-1, null, null);
             player.Items.Clear();
             player.Items.AddRange(items);
-            (player.MaxItems, player.Money, player.hat.Value) = (maxItems, money, hat);
+            (player.MaxItems, player.Money, player.hat.Value, player.shirtItem.Value, player.pantsItem.Value, player.boots.Value) = (maxItems, money, hat, shirt, pants, boots);
             (Game1.dayOfMonth, Game1.timeOfDay, Game1.currentSeason, Game1.year, Game1.stats.DaysPlayed) = (day, time, season, year, daysPlayed);
             Game1.warpFarmer(location, tile.X, tile.Y, facing);
             Tick();

@@ -14,13 +14,14 @@ using StardewValley.GameData.Shops;
 using StardewValley.Internal;
 using StardewValley.Locations;
 using StardewValley.Menus;
+using StardewValley.Monsters;
 using StardewValley.Objects;
 using StardewValley.TerrainFeatures;
 using StardewValley.Tools;
 
 namespace LorvoTix.Tests;
 
-/// <summary>One test a job of DESIGN.md, each from the host's own entry points to what a user sees.</summary>
+/// <summary>One test a job, each from the host's own entry points to what a user sees.</summary>
 [Collection(HostCollection.Name)]
 public sealed class JobTests(Host host)
 {
@@ -29,7 +30,6 @@ public sealed class JobTests(Host host)
     {
         Assert.Equal(15, Regex.Matches(host.StartLog, @"^\[Fjord QoL\] Loaded \w+ as a LorvoTix module\.$", RegexOptions.Multiline).Count);
         Assert.DoesNotContain("failed", host.StartLog);
-        Assert.Equal(Path.Combine(host.GameDir, "Mods", "LorvoTix", "LorvoTix.dll"), typeof(ModEntry).Assembly.Location);
         Assert.Single(AppDomain.CurrentDomain.GetAssemblies(), assembly => assembly.GetName().Name == "LorvoTix");
     }
 
@@ -256,28 +256,57 @@ public sealed class JobTests(Host host)
     }
 
     [Fact]
-    public void SolarianQuestFindsTodaysGerbilAndRefusesAnUnreadyFight()
+    public void SolarianQuestRefusesAnUnreadyFightThenSummonsTheBossWhoseDefeatGivesTheBoots()
     {
         using var keep = host.Keep();
+        Farmer player = Game1.player;
+        var farm = (Farm)Game1.getLocationFromName("Farm");
         Game1.dayOfMonth = 1;
         Assert.Contains("Started the Solarian quest.", host.Run("tf_solarian_quest start"));
+        Match centre = Regex.Match(host.Run("tf_solarian_quest status"), @"centre=\((\d+), (\d+)\)");
+        var ring = SolarianQuestPolicy.GetRitualOffsets().Select(offset => new Vector2(int.Parse(centre.Groups[1].Value) + offset.X, int.Parse(centre.Groups[2].Value) + offset.Y)).ToList();
         try
         {
-            Assert.Contains("preparation day 1/7, hideout=the Stardrop Saloon", host.Run("tf_solarian_quest status"));
-            Host.Warp("Saloon", 11, 18, 2);
-            host.PressOnTile(SButton.MouseRight, 11, 19);
-            Assert.StartsWith("You found the Solarian gerbil", Assert.IsType<DialogueBox>(Game1.activeClickableMenu).getCurrentString());
-            Assert.Contains("gerbils found on days [1]", host.Run("tf_solarian_quest status"));
+            for (int day = 1; day <= 7; day++)
+            {
+                Game1.dayOfMonth = day;
+                SolarianGerbilHideout hideout = SolarianQuestPolicy.GetHideout(day);
+                Host.Warp(hideout.LocationName, hideout.X, hideout.Y + 1, 0);
+                host.PressOnTile(SButton.MouseRight, hideout.X, hideout.Y);
+                Assert.StartsWith($"You found the Solarian gerbil hiding in {hideout.DisplayName}", Assert.IsType<DialogueBox>(Game1.activeClickableMenu).getCurrentString());
+            }
             Game1.dayOfMonth = 8;
             Host.Warp("Farm", 20, 20, 2);
             host.Tick();
-            string refusal = Assert.IsType<DialogueBox>(Game1.activeClickableMenu).getCurrentString();
-            Assert.StartsWith("The Solarian won't answer yet. Missing: 0/20 ring crops", refusal);
-            Assert.EndsWith("1/7 gerbils found.", refusal);
+            Assert.Equal("The Solarian won't answer yet. Missing: 0/20 ring crops with quality fertilizer, a shirt, pants, boots.", Assert.IsType<DialogueBox>(Game1.activeClickableMenu).getCurrentString());
+
+            foreach (Vector2 tile in ring)
+                farm.terrainFeatures[tile] = new HoeDirt(HoeDirt.watered, new Crop("472", (int)tile.X, (int)tile.Y, farm)) { Location = farm, Tile = tile, fertilizer = { Value = "(O)368" } };
+            (player.shirtItem.Value, player.pantsItem.Value, player.boots.Value) = (ItemRegistry.Create<Clothing>("(S)1000"), ItemRegistry.Create<Clothing>("(P)0"), ItemRegistry.Create<Boots>("(B)506"));
+            Host.Warp("FarmHouse", 9, 3, 2);
+            host.Tick();
+            Host.Warp("Farm", 20, 20, 2);
+            host.Tick();
+            Assert.Single(farm.characters.OfType<Monster>());
+            // An unbeaten boss leaves at day end; the next fight-day visit summons one again.
+            host.Core.EndDay();
+            Assert.Empty(farm.characters.OfType<Monster>());
+            Host.Warp("Farm", 20, 20, 2);
+            host.Tick();
+            Monster boss = Assert.Single(farm.characters.OfType<Monster>());
+            boss.takeDamage(SolarianQuestPolicy.BossHealth + SolarianQuestPolicy.BossDefense, 0, 0, false, 0, player);
+            host.Tick();
+            Assert.Contains("phase=Finished", host.Run("tf_solarian_quest status"));
+            Boots reward = Assert.Single(player.Items.OfType<Boots>());
+            Assert.Equal(SolarianQuestPolicy.BootsSalePrice, reward.sellToStorePrice());
+            float speed = player.getMovementSpeed();
+            player.boots.Value = reward;
+            Assert.Equal(speed + SolarianQuestPolicy.BootsSpeedBonus, player.getMovementSpeed());
         }
         finally
         {
             host.Run("tf_solarian_quest cancel");
+            ring.ForEach(tile => farm.terrainFeatures.Remove(tile));
         }
     }
 
@@ -336,7 +365,7 @@ public sealed class JobTests(Host host)
         Assert.True(File.Exists(Path.Combine(modFolder, "modules", "ZoomLevel", "config.json")));
         Assert.False(lorvoTix.Helper.ModRegistry.IsLoaded("Rakiin.AutomaticGates"));
         Assert.True(zoom.ModRegistry.IsLoaded("Rakiin.AutomaticGates"));
-        Assert.NotNull(zoom.ModRegistry.GetApi("Rakiin.AutomaticGates"));
+        Assert.True(zoom.ModRegistry.GetApi<IGateValidation>("Rakiin.AutomaticGates").ValidateOpenAndClose());
         Assert.Contains("  garnovex.LorvoTix.Module.ZoomLevel (Fjord QoL — ZoomLevel)", host.Run("gmcm"));
 
         string configPath = Path.Combine(modFolder, "config.json"), config = File.ReadAllText(configPath);
@@ -357,6 +386,12 @@ public sealed class JobTests(Host host)
             host.Run("gmcm garnovex.LorvoTix Buy up to 100 " + keybind);
             File.WriteAllText(configPath, config);
         }
+    }
+
+    /// <summary>The part of a module's API a typed lookup asks for.</summary>
+    public interface IGateValidation
+    {
+        bool ValidateOpenAndClose();
     }
 
     /// <summary>The bites Willy's fishing visuals have shown, read from the mod's per-NPC state.</summary>

@@ -1,4 +1,6 @@
+using System.Reflection;
 using DalroVel.Items;
+using HarmonyLib;
 using Microsoft.Xna.Framework.Input;
 using StardewValley;
 using StardewValley.GameData.Shops;
@@ -153,14 +155,32 @@ public sealed class RuleTests(Host host)
     }
 
     [Fact]
-    public void SolarianQuestCountsPreparationDaysAndNeedsEveryRequirement()
+    public void SolarianQuestClampsPreparationDaysAndGerbilDays()
     {
-        Assert.Equal(("FishShop", 5, 6), (SolarianQuestPolicy.GetHideout(5).LocationName, SolarianQuestPolicy.GetHideout(5).X, SolarianQuestPolicy.GetHideout(5).Y));
         Assert.Equal((1, 4, 7), (SolarianQuestPolicy.GetPreparationDay(99, 100), SolarianQuestPolicy.GetPreparationDay(103, 100), SolarianQuestPolicy.GetPreparationDay(120, 100)));
         Assert.Equal(0b100_0000, SolarianQuestPolicy.MarkGerbilFound(0, 9));
-        Assert.True(SolarianQuestPolicy.HasFightRequirements(20, true, true, true, 0b1111_1111));
-        Assert.False(SolarianQuestPolicy.HasFightRequirements(20, true, true, false, 0b111_1111));
-        Assert.False(SolarianQuestPolicy.HasFightRequirements(20, false, true, true, 0b111_1111));
+    }
+
+    [Theory]
+    [InlineData(typeof(SolarianQuestManager), "SolarianQuest.GerbilActionPatch", "SkullCavernElevator.LocationActionPatch")]
+    [InlineData(typeof(SkullCavernElevatorManager), "SkullCavernElevator.LocationActionPatch", "SolarianQuest.GerbilActionPatch")]
+    public void EachCheckActionFlagNeedsItsOwnManagersPrefix(Type manager, string lost, string kept)
+    {
+        using var keep = host.Keep();
+        MethodInfo checkAction = AccessTools.Method(typeof(GameLocation), nameof(GameLocation.checkAction));
+        MethodInfo prefix = AccessTools.Method(manager, "BeforeLocationAction");
+        var harmony = new Harmony("garnovex.LorvoTix");
+        harmony.Unpatch(checkAction, prefix);
+        try
+        {
+            string log = host.Run("tf_test");
+            Assert.Contains($"[qol] Verify: {lost} = False\n", log);
+            Assert.Contains($"[qol] Verify: {kept} = True\n", log);
+        }
+        finally
+        {
+            harmony.Patch(checkAction, prefix: new HarmonyMethod(prefix));
+        }
     }
 
     [Theory]
@@ -177,12 +197,13 @@ public sealed class RuleTests(Host host)
     [Theory]
     [InlineData("tf world_setday 29", "Usage: tf world_setday <1-28>")]
     [InlineData("tf world_settime 0905", "Usage: tf world_settime <0600-2600>, in ten-minute increments")]
+    [InlineData("tf world_settime 2700", "Usage: tf world_settime <0600-2600>")]
     [InlineData("tf player_give_item (O)72 0", "count must be an integer from 1 to 2147483647.")]
     [InlineData("tf player_give_item (O)72 1 3", "quality must be 0 (normal), 1 (silver), 2 (gold), or 4 (iridium).")]
-    [InlineData("tf player_give_item (O)nope", "There's no registered item with ID '(O)nope'.")]
+    [InlineData("tf player_give_item (O)nope", "There's no registered item with ID '(O)nope'. Use 'tf list_items' to search.")]
     [InlineData("tf player_give_money -5", "Usage: tf player_give_money <non-negative amount> [<player>]")]
     public void GameCommandsRefuseBadArgumentsWithTheirUsage(string command, string error)
-        => Assert.Contains(error, host.Run(command));
+        => Assert.EndsWith(error + "\n", host.Run(command));
 
     [Fact]
     public void RecipePolicyRefusesAMissingRecipeOrOneWithoutFields()
