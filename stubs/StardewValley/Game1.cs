@@ -404,6 +404,7 @@ namespace StardewValley
                 foreach (NPC npc in location.characters.ToList()) npc.update(time, location);
             player.update(time, player.currentLocation);
             currentLocation?.UpdateWhenCurrentLocation(time);
+            activeClickableMenu?.performHoverAction(mouseX, mouseY);
             activeClickableMenu?.update(time);
             chatBox?.update(time);
             hudMessages.RemoveAll(message => message.update(time));
