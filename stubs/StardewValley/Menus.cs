@@ -482,7 +482,7 @@ namespace StardewValley.Menus
             inventory.draw(b);
             foreach (ClickableComponent icon in equipmentIcons)
             {
-                if (Game1.menuTexture is not null)
+                if (Game1.menuTexture is not null && icon.name is "Hat" or "Shirt" or "Pants" or "Boots" or "Left Ring" or "Right Ring")
                     b.Draw(Game1.menuTexture, icon.bounds, Game1.getSourceRectForStandardTileSheet(Game1.menuTexture, 10), Color.White);
                 Equipped(icon.name)?.drawInMenu(b, new Vector2(icon.bounds.X, icon.bounds.Y), icon.scale, 1f, 0.866f, StackDrawType.Hide);
             }
