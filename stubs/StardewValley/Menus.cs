@@ -489,7 +489,7 @@ namespace StardewValley.Menus
             organizeButton?.draw(b);
             trashCan?.draw(b);
             Game1.player.CursorSlotItem?.drawInMenu(b, new Vector2(Game1.getMouseX() + 16, Game1.getMouseY() + 16), 1f);
-            if (hoveredItem is not null) drawToolTip(b, hoverText, hoverTitle, hoveredItem);
+            if (!string.IsNullOrEmpty(hoverText)) drawToolTip(b, hoverText, hoverTitle, hoveredItem);
         }
     }
 
