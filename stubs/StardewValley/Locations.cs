@@ -386,7 +386,7 @@ namespace StardewValley
                 for (int x = Math.Max(0, v.X / 64); x <= Math.Min(back.LayerWidth - 1, (v.X + v.Width) / 64); x++)
                 {
                     Color color = isWaterTile(x, y) ? Color.SteelBlue : hasTileAt(x, y, "Buildings") ? Color.DimGray : Color.Tan;
-                    if (orePanPoint.Value == new Point(x, y)) color = Color.Gold;
+                    if (orePanPoint.Value == new Point(x, y) && orePanPoint.Value != Point.Zero) color = Color.Gold;
                     b.Draw(Game1.staminaRect, new Rectangle(x * 64 - v.X, y * 64 - v.Y, 64, 64), null, color, 0f, Vector2.Zero, SpriteEffects.None, 0f);
                 }
             foreach (var (tile, obj) in objects) obj.draw(b, (int)tile.X, (int)tile.Y);
