@@ -1,10 +1,8 @@
 using System.Collections;
 using System.Diagnostics;
 using System.Reflection;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using HarmonyLib;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using StardewModdingAPI;
@@ -124,10 +122,17 @@ public sealed class JobTests(Host host)
     [Fact]
     public void TooltipsShowTheCatalogueCategoryName()
     {
-        MethodInfo hoverText = typeof(IClickableMenu).GetMethods().Single(method => method.Name == "drawHoverText" && method.GetParameters()[1].ParameterType == typeof(StringBuilder));
-        Assert.Contains(Harmony.GetPatchInfo(hoverText).Transpilers, patch => patch.owner == "garnovex.LorvoTix");
-        Assert.Equal("Fjord Gems", FjordTooltipCategoryManager.GetDisplayedCategoryName(ItemRegistry.Create("(O)72")));
-        Assert.Equal("Vegetable", FjordTooltipCategoryManager.GetDisplayedCategoryName(ItemRegistry.Create("(O)24")));
+        using var keep = host.Keep();
+        host.Run("tf player_give_item (O)72");
+        host.Run("tf player_give_item (O)60");
+        host.Core.PressButton(SButton.E, 0, 0);
+        var page = (InventoryPage)((GameMenu)Game1.activeClickableMenu).GetCurrentPage();
+        foreach (var (name, category) in new[] { ("Diamond", "Fjord Gems"), ("Emerald", "Mineral") })
+        {
+            int index = Game1.player.Items.ToList().FindIndex(item => item?.DisplayName == name);
+            List<string> texts = HoverAndDraw(page.inventory.inventory[index].bounds.Center);
+            Assert.Equal(category, texts.ElementAtOrDefault(texts.IndexOf(name) + 1));
+        }
     }
 
     [Fact]
@@ -189,14 +194,21 @@ public sealed class JobTests(Host host)
     {
         using var keep = host.Keep();
         Host.Warp("Farm", 24, 22, 1);
-        Assert.Contains("Spawned a panning spot at Farm (25, 22).", host.Run("tf_spawn_pan_spot"));
         var slot = Game1.player.team.GetOrCreateGlobalInventory(PanUsePolicy.GetInventoryId(Game1.player.UniqueMultiplayerID));
-        var pan = new Pan();
-        slot.Clear();
-        slot.Add(pan);
+        host.Run("tf player_give_item (T)Pan");
+        var pan = Game1.player.Items.OfType<Pan>().Single();
         try
         {
-            Game1.player.hat.Value = ItemRegistry.Create<Hat>("(H)0");
+            host.Core.PressButton(SButton.E, 0, 0);
+            var page = (InventoryPage)((GameMenu)Game1.activeClickableMenu).GetCurrentPage();
+            Point panSlot = page.equipmentIcons.Single(icon => icon.name == "Panning Pan").bounds.Center;
+            Assert.Contains("Put a pan here to pan while wearing a hat.", HoverAndDraw(panSlot));
+            Point backpack = page.inventory.inventory[Game1.player.Items.IndexOf(pan)].bounds.Center;
+            host.Core.PressButton(SButton.MouseLeft, backpack.X, backpack.Y);
+            Assert.Contains("Copper Pan", HoverAndDraw(panSlot));
+            host.Core.PressButton(SButton.E, 0, 0);
+            Game1.player.hat.Value = ItemRegistry.Create<Hat>("(H)9");
+            Assert.Contains("Spawned a panning spot at Farm (25, 22).", host.Run("tf_spawn_pan_spot"));
             host.PressOnTile(SButton.MouseLeft, 25, 22);
             Assert.Same(pan, Game1.player.TemporaryItem);
             Assert.True(host.TickUntil(() => !Game1.player.UsingTool, 600));
@@ -357,6 +369,14 @@ public sealed class JobTests(Host host)
             host.Run("gmcm garnovex.LorvoTix Buy up to 100 " + keybind);
             File.WriteAllText(configPath, config);
         }
+    }
+
+    /// <summary>Moves the mouse as the window's input would, runs a tick and returns the texts the host then draws.</summary>
+    private List<string> HoverAndDraw(Point mouse)
+    {
+        Game1.setMousePosition(mouse.X, mouse.Y);
+        host.Tick();
+        return host.Draw().Select(drawn => drawn.Text).ToList();
     }
 
     /// <summary>The bites Willy's fishing visuals have shown, read from the mod's per-NPC state.</summary>
