@@ -128,10 +128,12 @@ namespace StardewValley.Menus
         public void draw(SpriteBatch b, int x, int y)
         {
             float dx = 0, dy = 0;
+            bool wrapped = false;
             SpriteFont font = ChatBox.messageFont(language);
+            // A line wraps once it reaches 888; the first line break after a wrap is then skipped.
             foreach (ChatSnippet snippet in message)
             {
-                if (snippet.message == Environment.NewLine) { dx = 0; dy += font.MeasureString("(").Y; continue; }
+                if (snippet.message == Environment.NewLine) { if (!wrapped) { dx = 0; dy += font.MeasureString("(").Y; } wrapped = false; continue; }
                 if (snippet.emojiIndex >= 0)
                 {
                     if (ChatBox.emojiTexture is not null)
@@ -140,6 +142,7 @@ namespace StardewValley.Menus
                 else
                     b.DrawString(font, snippet.message, new Vector2(x + dx, y + dy), color * alpha, 0f, Vector2.Zero, 1f, SpriteEffects.None, 0.99f);
                 dx += snippet.myLength;
+                if (dx >= 888f) { dx = 0; dy += font.MeasureString("(").Y; wrapped = true; }
             }
         }
     }
