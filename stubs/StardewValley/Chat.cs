@@ -332,7 +332,7 @@ namespace StardewValley.Menus
             foreach (ChatMessage message in messages)
             {
                 if (message.timeLeftToDisplay > 0) message.timeLeftToDisplay--;
-                if (message.timeLeftToDisplay < 75) message.alpha = message.timeLeftToDisplay / 75f;
+                if (message.timeLeftToDisplay < 75) message.alpha = chatBox.Selected ? 1f : message.timeLeftToDisplay / 75f;
             }
         }
 
