@@ -154,7 +154,7 @@ namespace StardewValley.Menus
 
         public ChatTextBox(Texture2D textBoxTexture, Texture2D caretTexture, SpriteFont font, Color textColor) : base(textBoxTexture, caretTexture, font, textColor)
         {
-            Width = 896 - 100;
+            Width = ChatBox.chatboxWidth - 100;
             Height = 56;
         }
 
@@ -261,7 +261,7 @@ namespace StardewValley.Menus
 
     public class ChatBox : IClickableMenu
     {
-        public const int chatMessage = 0, errorMessage = 1, defaultMaxMessages = 10, timeToDisplayMessages = 600, chatboxWidth = 896, chatboxHeight = 56;
+        public const int chatMessage = 0, errorMessage = 1, defaultMaxMessages = 10, timeToDisplayMessages = 600, chatboxWidth = 1012, chatboxHeight = 56;
         public static Texture2D emojiTexture;
         public ChatTextBox chatBox;
         public ClickableComponent chatBoxCC;
