@@ -124,9 +124,9 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>
-    /// Runs the host's draw (world, HUD, menus, chat) and returns the text it drew with each
-    /// text's position. With no graphics device in the tests, every SpriteBatch draw call is
-    /// recorded instead of sent to a device.
+    /// Runs the host's draw (world, HUD, menus, chat) and returns the visible (not fully
+    /// transparent) text it drew with each text's position. With no graphics device in the
+    /// tests, every SpriteBatch draw call is recorded instead of sent to a device.
     /// </summary>
     public List<(string Text, Vector2 Position)> Draw()
     {
@@ -146,7 +146,7 @@ public sealed class Host : IDisposable
 
     private static bool Record(object[] __args)
     {
-        if (__args[1] is string or StringBuilder)
+        if (__args[1] is string or StringBuilder && __args[3] is Color { A: > 0 })
             Drawn.Add((__args[1].ToString(), (Vector2)__args[2]));
         return false;
     }

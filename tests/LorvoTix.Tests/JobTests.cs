@@ -295,6 +295,14 @@ public sealed class JobTests(Host host)
         ChatMessage message = Game1.chatBox.messages[^1];
         Assert.Equal("…", message.message[^1].message);
         Assert.Equal((int)(ChatBox.messageFont(language).MeasureString("(").Y * 4) + 4, message.verticalSize);
+        // Drawn as its 4 lines inside the pane, and still there when the chat is reopened after it faded.
+        Game1.chatBox.clickAway();
+        host.Tick(ChatBox.timeToDisplayMessages);
+        host.Core.PressButton(SButton.T, 0, 0);
+        host.Tick();
+        var drawn = host.Draw().Where(d => message.message.Any(s => s.message == d.Text)).ToList();
+        Assert.Equal(4, drawn.Select(d => d.Position.Y).Distinct().Count());
+        Assert.All(drawn, d => Assert.InRange(d.Position.X, 0, Game1.chatBox.chatBox.Width));
     }
 
     [Fact]
