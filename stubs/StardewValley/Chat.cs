@@ -128,10 +128,12 @@ namespace StardewValley.Menus
         public void draw(SpriteBatch b, int x, int y)
         {
             float dx = 0, dy = 0;
+            bool wrapped = false;
             SpriteFont font = ChatBox.messageFont(language);
+            // A line wraps once it reaches 888; the first line break after a wrap is then skipped.
             foreach (ChatSnippet snippet in message)
             {
-                if (snippet.message == Environment.NewLine) { dx = 0; dy += font.MeasureString("(").Y; continue; }
+                if (snippet.message == Environment.NewLine) { if (!wrapped) { dx = 0; dy += font.MeasureString("(").Y; } wrapped = false; continue; }
                 if (snippet.emojiIndex >= 0)
                 {
                     if (ChatBox.emojiTexture is not null)
@@ -140,6 +142,7 @@ namespace StardewValley.Menus
                 else
                     b.DrawString(font, snippet.message, new Vector2(x + dx, y + dy), color * alpha, 0f, Vector2.Zero, 1f, SpriteEffects.None, 0.99f);
                 dx += snippet.myLength;
+                if (dx >= 888f) { dx = 0; dy += font.MeasureString("(").Y; wrapped = true; }
             }
         }
     }
@@ -151,7 +154,7 @@ namespace StardewValley.Menus
 
         public ChatTextBox(Texture2D textBoxTexture, Texture2D caretTexture, SpriteFont font, Color textColor) : base(textBoxTexture, caretTexture, font, textColor)
         {
-            Width = 896 - 100;
+            Width = ChatBox.chatboxWidth - 100;
             Height = 56;
         }
 
@@ -258,7 +261,7 @@ namespace StardewValley.Menus
 
     public class ChatBox : IClickableMenu
     {
-        public const int chatMessage = 0, errorMessage = 1, defaultMaxMessages = 10, timeToDisplayMessages = 600, chatboxWidth = 896, chatboxHeight = 56;
+        public const int chatMessage = 0, errorMessage = 1, defaultMaxMessages = 10, timeToDisplayMessages = 600, chatboxWidth = 1012, chatboxHeight = 56;
         public static Texture2D emojiTexture;
         public ChatTextBox chatBox;
         public ClickableComponent chatBoxCC;
@@ -329,7 +332,7 @@ namespace StardewValley.Menus
             foreach (ChatMessage message in messages)
             {
                 if (message.timeLeftToDisplay > 0) message.timeLeftToDisplay--;
-                if (message.timeLeftToDisplay < 75) message.alpha = message.timeLeftToDisplay / 75f;
+                if (message.timeLeftToDisplay < 75) message.alpha = chatBox.Selected ? 1f : message.timeLeftToDisplay / 75f;
             }
         }
 
