@@ -90,7 +90,7 @@ namespace StardewValley.Menus
         public static string makeMessagePlaintext(List<ChatSnippet> message, bool include_color_information)
             => string.Concat(message.Select(snippet => snippet.message ?? $"[{snippet.emojiIndex}]"));
 
-        // Splits text into word snippets and [n] emoji; once a line reaches the wrap width a line break follows.
+        // Splits text into word snippets and [n] emoji, cutting a word where its line reaches the wrap width; once a line reaches the wrap width a line break follows.
         public static List<ChatSnippet> parseMessageForEmoji(string text, LocalizedContentManager.LanguageCode language, float wrapWidth = 888f)
         {
             var snippets = new List<ChatSnippet>();
@@ -118,7 +118,7 @@ namespace StardewValley.Menus
                     continue;
                 }
                 int next = i;
-                while (next < text.Length && text[next] != '[' && text[next] != '\n' && (next == i || text[next - 1] != ' ')) next++;
+                while (next < text.Length && text[next] != '[' && text[next] != '\n' && (next == i || text[next - 1] != ' ' && line + ChatBox.messageFont(language).MeasureString(text[i..next]).X < wrapWidth)) next++;
                 Add(new ChatSnippet(text[i..next], language));
                 i = next;
             }

@@ -343,7 +343,7 @@ public sealed class JobTests(Host host)
         host.Tick();
         var drawn = host.Draw().Where(d => message.message.Any(s => s.message == d.Text)).ToList();
         Assert.Equal(4, drawn.Select(d => d.Position.Y).Distinct().Count());
-        Assert.All(drawn, d => Assert.InRange(d.Position.X, 0, Game1.chatBox.chatBox.Width));
+        Assert.All(drawn, d => Assert.InRange(d.Position.X + Game1.smallFont.MeasureString(d.Text).X, 0, Game1.chatBox.chatBox.Width));
     }
 
     [Fact]
