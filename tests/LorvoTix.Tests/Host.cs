@@ -131,17 +131,18 @@ public sealed class Host : IDisposable
     public List<(string Text, Vector2 Position)> Draw()
     {
         Drawn.Clear();
-        if (DrawPatches.Count == 0)
+        if (!DrawPatched)
         {
             var harmony = new Harmony("tests.drawing");
             foreach (MethodInfo method in typeof(SpriteBatch).GetMethods().Where(m => m.Name is "Draw" or "DrawString"))
-                DrawPatches.Add(harmony.Patch(method, prefix: new HarmonyMethod(typeof(Host), nameof(Record))));
+                harmony.Patch(method, prefix: new HarmonyMethod(typeof(Host), nameof(Record)));
+            DrawPatched = true;
         }
         Core.Draw((SpriteBatch)RuntimeHelpers.GetUninitializedObject(typeof(SpriteBatch)));
         return Drawn.ToList();
     }
 
-    private static readonly List<MethodInfo> DrawPatches = new();
+    private static bool DrawPatched;
     private static readonly List<(string Text, Vector2 Position)> Drawn = new();
 
     private static bool Record(object[] __args)
