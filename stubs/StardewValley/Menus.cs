@@ -714,13 +714,24 @@ namespace StardewValley.Menus
         {
             isQuestion = true;
             this.responses.AddRange(responses);
-            height = 160 + responses.Length * 64;
+            int top = 48 + Math.Max(2, wrapLines(getCurrentString()).Count) * Game1.dialogueFont.LineSpacing;
+            height = top + 32 + responses.Length * 64;
             yPositionOnScreen = Game1.uiViewport.Height - height - 64;
             for (int i = 0; i < responses.Length; i++)
-                responseCC.Add(new ClickableComponent(new Rectangle(xPositionOnScreen + 32, yPositionOnScreen + 128 + i * 64, width - 64, 64), responses[i].responseKey) { myID = i });
+                responseCC.Add(new ClickableComponent(new Rectangle(xPositionOnScreen + 32, yPositionOnScreen + top + i * 64, width - 64, 64), responses[i].responseKey) { myID = i });
         }
 
         public string getCurrentString() => dialogues[currentPage];
+
+        // The text broken at spaces into lines that fit between the box's 32 px margins.
+        private List<string> wrapLines(string text)
+        {
+            var lines = new List<string>();
+            foreach (string word in text.Split(' '))
+                if (lines.Count > 0 && Game1.dialogueFont.MeasureString(lines[^1] + " " + word).X <= width - 64) lines[^1] += " " + word;
+                else lines.Add(word);
+            return lines;
+        }
 
         // A question answers the clicked response; plain text turns the page, then closes.
         public override void receiveLeftClick(int x, int y, bool playSound = true)
@@ -764,7 +775,9 @@ namespace StardewValley.Menus
         public override void draw(SpriteBatch b)
         {
             drawTextureBox(b, xPositionOnScreen, yPositionOnScreen, width, height, Color.White);
-            b.DrawString(Game1.dialogueFont, getCurrentString(), new Vector2(xPositionOnScreen + 32, yPositionOnScreen + 32), Game1.textColor);
+            List<string> lines = wrapLines(getCurrentString());
+            for (int i = 0; i < lines.Count; i++)
+                b.DrawString(Game1.dialogueFont, lines[i], new Vector2(xPositionOnScreen + 32, yPositionOnScreen + 32 + i * Game1.dialogueFont.LineSpacing), Game1.textColor);
             for (int i = 0; i < responseCC.Count; i++)
                 b.DrawString(Game1.dialogueFont, responses[i].responseText, new Vector2(responseCC[i].bounds.X + 16, responseCC[i].bounds.Y + 8), i == selectedResponse ? Color.DarkRed : Game1.textColor);
         }
