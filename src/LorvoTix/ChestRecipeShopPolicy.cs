@@ -17,6 +17,7 @@ internal static class ChestRecipeShopPolicy
     internal const int StonePrice = 500_000;
     internal const int BigStonePrice = 1_000_000;
     internal const string StoneCondition = "!PLAYER_HAS_CRAFTING_RECIPE Current Stone Chest";
+    private const string StoneRequirement = "PLAYER_HAS_CRAFTING_RECIPE Current Stone Chest";
     internal const string BigStoneFallbackCondition =
         "PLAYER_HAS_CRAFTING_RECIPE Current Stone Chest, !PLAYER_HAS_CRAFTING_RECIPE Current Big Stone Chest";
 
@@ -36,7 +37,7 @@ internal static class ChestRecipeShopPolicy
         // Keep one existing Big Stone Chest recipe listing; otherwise, add this mod's fallback.
         dwarf.Items ??= [];
         // An existing Big Stone Chest recipe from the game or another mod is kept and repriced
-        // instead of added again, with its condition left as is.
+        // instead of added again; its condition gains the Stone Chest recipe requirement if it lacks it.
         ShopItemData? bigStoneRecipe = dwarf.Items.FirstOrDefault(item => IsBigStoneRecipe(item));
         // Extra Big Stone recipe listings are removed so only one remains.
         dwarf.Items.RemoveAll(item => IsBigStoneRecipe(item) && !ReferenceEquals(item, bigStoneRecipe));
@@ -46,6 +47,10 @@ internal static class ChestRecipeShopPolicy
             bigStoneRecipe.Price = BigStonePrice;
             bigStoneRecipe.ApplyProfitMargins = false;
             bigStoneRecipe.IgnoreShopPriceModifiers = true;
+            if (!(bigStoneRecipe.Condition?.Contains(StoneRequirement, StringComparison.Ordinal) ?? false))
+                bigStoneRecipe.Condition = string.IsNullOrWhiteSpace(bigStoneRecipe.Condition)
+                    ? StoneRequirement
+                    : $"{StoneRequirement}, {bigStoneRecipe.Condition}";
         }
         else
         {

@@ -160,15 +160,16 @@ internal sealed class EnhancedChatTextBox : ChatTextBox
 
             if (snippet.emojiIndex >= 0)
             {
-                // An emoji is shown whole or not at all. When it does not fit, the loop moves on
-                // to older snippets, which may still fit into the width left over.
+                // An emoji is shown whole or not at all. When it does not fit, the walk ends, so
+                // no older snippet is drawn next to newer text with the emoji missing between.
                 if (snippet.myLength <= remainingWidth)
                 {
                     visibleParts.Add(new VisiblePart(string.Empty, snippet.emojiIndex, snippet.myLength));
                     consumedWidth += snippet.myLength;
+                    continue;
                 }
 
-                continue;
+                break;
             }
 
             if (string.IsNullOrEmpty(snippet.message))
@@ -179,7 +180,7 @@ internal sealed class EnhancedChatTextBox : ChatTextBox
             string fitted = FitSuffix(snippet.message, remainingWidth);
             if (fitted.Length == 0)
             {
-                continue;
+                break;
             }
 
             float width = Font.MeasureString(fitted).X;
