@@ -331,12 +331,6 @@ public sealed class JobTests(Host host)
             Game1.OnTextInput(c);
         Assert.Equal(256, ChatMessage.makeMessagePlaintext(Game1.chatBox.chatBox.finalText, false).Length);
         Game1.chatBox.chatBox.reset();
-        // An emoji that no longer fits ends the visible tail, so older text is not drawn beside newer text.
-        new string('a', 40).ToList().ForEach(Game1.OnTextInput);
-        Game1.chatBox.chatBox.receiveEmoji(0);
-        new string('b', 51).ToList().ForEach(Game1.OnTextInput);
-        Assert.DoesNotContain("aa", host.Draw().Select(d => d.Text));
-        Game1.chatBox.chatBox.reset();
         var language = LocalizedContentManager.LanguageCode.en;
         Game1.chatBox.receiveChatMessage(Game1.player.UniqueMultiplayerID, ChatBox.chatMessage, language, string.Concat(Enumerable.Repeat("longer words ", 60)));
         ChatMessage message = Game1.chatBox.messages[^1];

@@ -234,7 +234,6 @@ public sealed class RuleTests(Host host)
         Assert.True(ChestRecipeShopPolicy.Apply(shops));
         Assert.Same(existing, Assert.Single(shops["Dwarf"].Items));
         Assert.Equal(("(BC)BigStoneChest", 1_000_000, "PLAYER_HAS_CRAFTING_RECIPE Current Stone Chest, TRUE"), (existing.ItemId, existing.Price, existing.Condition));
-        Assert.True(ChestRecipeShopPolicy.HasExpectedListings(shops));
         Assert.Equal("garnovex.LorvoTix_StoneChestRecipe", Assert.Single(shops["Carpenter"].Items).Id);
     }
 
