@@ -76,7 +76,7 @@ internal static class ChestRecipeShopPolicy
             stoneListings[0].Condition == StoneCondition &&
             bigStoneListings.Length == 1 &&
             HasExactRecipePolicy(bigStoneListings[0], BigStoneItemId, BigStonePrice))
-            return bigStoneListings[0].Condition?.Contains("PLAYER_HAS_CRAFTING_RECIPE Current Stone Chest", StringComparison.Ordinal) ?? false;
+            return bigStoneListings[0].Condition?.Contains(StoneRequirement, StringComparison.Ordinal) ?? false;
 
         return false;
     }
