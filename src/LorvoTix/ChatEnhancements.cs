@@ -136,7 +136,7 @@ internal sealed class ChatEnhancements
 
         // Drafts hold at most 256 characters; an emoji past that is dropped rather than passed to
         // vanilla.
-        if (draft.DraftCharacterCount >= 256)
+        if (draft.DraftCharacterCount >= ChatEnhancementPolicy.MaximumCharacters)
             return false; // Ignore extra Emoji.
 
         // Returning false skips vanilla insertion, so the snippet is added here once.
@@ -178,7 +178,7 @@ internal sealed class ChatEnhancements
 
         // The loop stops once more than four lines are counted or a break is hit at line four;
         // whatever index i reaches decides whether an ellipsis is needed.
-        for (; i < message.message.Count && lines <= 4; i++)
+        for (; i < message.message.Count && lines <= ChatEnhancementPolicy.MaximumRenderedLines; i++)
         {
             ChatSnippet snippet = message.message[i];
             if (snippet.message == Environment.NewLine)
@@ -193,7 +193,7 @@ internal sealed class ChatEnhancements
                 }
                 // A newline on the fourth line would start a fifth, so the message is cut here
                 // instead.
-                if (lines >= 4)
+                if (lines >= ChatEnhancementPolicy.MaximumRenderedLines)
                     break; // Leave room for a truncation marker.
 
                 kept.Add(snippet);
@@ -209,7 +209,7 @@ internal sealed class ChatEnhancements
             // crosses the limit stays on the line it started.
             if (lineWidth >= MessageWrapWidth)
             {
-                if (lines >= 4)
+                if (lines >= ChatEnhancementPolicy.MaximumRenderedLines)
                 {
                     // The break skips the loop's own increment, so i is advanced here to mark this
                     // snippet as consumed; without it a message ending exactly here would get a
@@ -230,7 +230,7 @@ internal sealed class ChatEnhancements
         message.message = kept;
         // The kept snippets are recounted because skipped newlines and the ellipsis can change the
         // line total; the clamp keeps the height between one and four lines.
-        int renderedLines = Math.Clamp(CountRenderedLines(kept), 1, 4);
+        int renderedLines = Math.Clamp(CountRenderedLines(kept), 1, ChatEnhancementPolicy.MaximumRenderedLines);
         // Height is the font's line height times the line count plus four, e.g. a 40-pixel line
         // and 3 lines gives 124.
         message.verticalSize =
@@ -441,7 +441,7 @@ internal sealed class ChatEnhancements
     {
         int singleLineHeight = (int)Game1.smallFont.MeasureString("(").Y;
         return Math.Clamp(
-            (int)(Game1.uiViewport.Height * 0.45f),
+            (int)(Game1.uiViewport.Height * ChatEnhancementPolicy.MaximumHistoryViewportFraction),
             singleLineHeight + 20,
             Math.Max(singleLineHeight + 20, Game1.uiViewport.Height - 80));
     }

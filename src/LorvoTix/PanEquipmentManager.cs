@@ -504,16 +504,16 @@ internal static class PanUsePolicy
         if (!hasHat || !isPlayerFree || reachTiles <= 0 || (spotX == 0 && spotY == 0))
             return false;
 
-        int tilesPerSide = reachTiles * 64;
+        int sideLength = reachTiles * 64;
         int areaLeft = spotX * 64 - (int)(64f * (reachTiles / 2f));
         int areaTop = spotY * 64 - (int)(64f * (reachTiles / 2f));
 
-        if (clickX < areaLeft || clickX >= areaLeft + tilesPerSide || clickY < areaTop || clickY >= areaTop + tilesPerSide)
+        if (clickX < areaLeft || clickX >= areaLeft + sideLength || clickY < areaTop || clickY >= areaTop + sideLength)
             return false;
 
-        int centerX = areaLeft + tilesPerSide / 2, centerY = areaTop + tilesPerSide / 2;
+        int centerX = areaLeft + sideLength / 2, centerY = areaTop + sideLength / 2;
         float dx = standingX - centerX, dy = standingY - centerY;
-        return MathF.Sqrt(dx * dx + dy * dy) <= tilesPerSide;
+        return MathF.Sqrt(dx * dx + dy * dy) <= sideLength;
     }
 
     public static string GetInventoryId(long playerId) => $"examplemodder.LorvoTix/PanningPan/{playerId}";
