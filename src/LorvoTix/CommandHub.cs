@@ -26,10 +26,10 @@ namespace LorvoTix
                 Root,
                 "Lists and dispatches installed mod commands. Usage: tf\nUsage: tf help <command>\nUsage: tf search <words>\nUsage: tf <command> [arguments]",
                 OnCommand);
-            var commandsEvent = helper.ConsoleCommands;
-            var manager = AccessTools.Field(commandsEvent.GetType(), "CommandManager")
-                ?? throw new MissingFieldException(commandsEvent.GetType().FullName, "CommandManager");
-            CommandManager = manager.GetValue(commandsEvent)
+            var consoleCommands = helper.ConsoleCommands;
+            var managerField = AccessTools.Field(consoleCommands.GetType(), "CommandManager")
+                ?? throw new MissingFieldException(consoleCommands.GetType().FullName, "CommandManager");
+            CommandManager = managerField.GetValue(consoleCommands)
                 ?? throw new InvalidOperationException("SMAPI's command manager wasn't available.");
             CommandsField = AccessTools.Field(CommandManager.GetType(), "Commands")
                 ?? throw new MissingFieldException(CommandManager.GetType().FullName, "Commands");
@@ -124,10 +124,10 @@ namespace LorvoTix
             Console.WriteLine();
             foreach (var label in labels)
             {
-                var text = completions.ParentPath.Length == 0
+                var path = completions.ParentPath.Length == 0
                     ? label
                     : completions.ParentPath + " " + label;
-                var lines = CommandSyntax.WrapText(DescribeNode(text, routes), descriptionWidth);
+                var lines = CommandSyntax.WrapText(DescribeNode(path, routes), descriptionWidth);
                 Console.Write("  ");
                 WriteAccent(label.PadRight(width));
                 Console.WriteLine("  " + lines[0]);
@@ -392,8 +392,8 @@ namespace LorvoTix
                     ?? "No description supplied.";
                 var callback = AccessTools.Property(type, "Callback")?.GetValue(command) as Delegate
                     ?? throw new InvalidOperationException($"SMAPI command '{displayName}' has no callback.");
-                var ownerValue = AccessTools.Property(mod.GetType(), "DisplayName")?.GetValue(mod) as string;
-                var owner = ownerValue ?? "Unknown mod";
+                var owner = AccessTools.Property(mod.GetType(), "DisplayName")?.GetValue(mod) as string
+                    ?? "Unknown mod";
                 commands.Add(new CommandDescriptor(
                     displayName,
                     "",

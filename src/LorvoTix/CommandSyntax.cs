@@ -20,9 +20,9 @@ internal static class CommandSyntax {
 		foreach (var group in values.GroupBy(value => getPreferredRoute?.Invoke(value) ?? PreferredRoute(getName(value)), StringComparer.OrdinalIgnoreCase).OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase)) {
 			// A command whose legacy namespace is "tf" sorts first and takes the bare route; the
 			// rest follow in name order.
-			var group_values = group.OrderBy(value => NamespaceRank(getName(value))).ThenBy(getName, StringComparer.OrdinalIgnoreCase).ToArray();
-			for (int index = 0; index < group_values.Length; index++) {
-				var value = group_values[index];
+			var members = group.OrderBy(value => NamespaceRank(getName(value))).ThenBy(getName, StringComparer.OrdinalIgnoreCase).ToArray();
+			for (int index = 0; index < members.Length; index++) {
+				var value = members[index];
 				var name = getName(value);
 				// Later group members get the group route plus their legacy namespace, or their
 				// full name when they have none, e.g. "fw_x" under "x" becomes "x fw".
@@ -306,7 +306,6 @@ internal static class CommandSyntax {
 		var result = new List<string>();
 		int depth = 0, start = 0;
 		for (int index = 0; index < value.Length; index++) {
-			int before = depth;
 			depth += value[index] is '[' or '<' or '{' ? 1 : value[index] is ']' or '>' or '}' ? -1 : 0;
 			if (value[index] == separator && depth == 0) { result.Add(value[start..index]); start = index + 1; }
 		}
