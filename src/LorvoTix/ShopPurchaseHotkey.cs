@@ -119,10 +119,10 @@ internal sealed class ShopPurchaseHotkey {
 	}
 
 	private static bool BeforePurchase(ShopMenu __instance, ISalable item, ref int stockToBuy, ref bool __result) {
-		bool shiftQuantity = Current?.Config.BuyUpTo100.IsDown() ?? false;
+		bool hotkeyQuantity = Current?.Config.BuyUpTo100.IsDown() ?? false;
 		bool rightClickQuantity = ReferenceEquals(RightClickShop, __instance);
 		if (
-			(!shiftQuantity && !rightClickQuantity)
+			(!hotkeyQuantity && !rightClickQuantity)
 			|| !__instance.itemPriceAndStock.TryGetValue(item, out ItemStockInformation stock)
 		) {
 			return true;
@@ -131,7 +131,7 @@ internal sealed class ShopPurchaseHotkey {
 		int quantity = stockToBuy;
 		// Price zero or less skips the money cap to avoid dividing by zero; quantity then stays at
 		// the requested amount.
-		if (shiftQuantity && stock.Price > 0) {
+		if (hotkeyQuantity && stock.Price > 0) {
 			int currency = ShopMenu.getPlayerCurrencyAmount(Game1.player, __instance.currency);
 			// Example: 1,000 gold at price 30 gives 33 affordable.
 			int affordable = currency / stock.Price;

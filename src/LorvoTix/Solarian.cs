@@ -82,7 +82,7 @@ internal static class SolarianQuestPolicy
 
     internal static bool IsFightDay(int currentTotalDays, int startTotalDays)
     {
-        // True from the eighth day after the start onward, so a start of 100 makes 107 and every
+        // True from the seventh day after the start onward, so a start of 100 makes 107 and every
         // later day the fight day.
         return currentTotalDays - startTotalDays >= PreparationDays;
     }

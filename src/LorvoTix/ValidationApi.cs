@@ -101,8 +101,8 @@ namespace LorvoTix
             }
             foreach (var animal in animals)
                 animal.wasPet.Value = false;
-            // EndDay is a non-public instance method reached by reflection with no arguments;
-            // renaming it or changing its parameters throws MissingMethodException here.
+            // EndDay is the module's non-public DayEnding handler, reached by reflection with a null
+            // sender and null event args; renaming it throws MissingMethodException here.
             Invoke("FriendsForever", "EndDay", null, null);
             Gameplay["FriendsForeverNpc"] = friendship.TalkedToToday;
             Gameplay["FriendsForeverHomesteadAnimals"] = animals.Length > 0 && animals.All(animal => animal.wasPet.Value);
@@ -122,12 +122,10 @@ namespace LorvoTix
             Gameplay["DestroyableBush"] = destroyable && destroyed;
             Gameplay["DestroyableBushAuthority"] = InvokeApiBool("DestroyableBushes", "ValidateMultiplayerPolicy");
             ValidatePierresGeneralStore();
-            var recipes = DataLoader.CraftingRecipes(Game1.content);
-            Gameplay["UpgradeRecipePolicy"] = CraftingRecipePolicy.HasExpectedRecipes(recipes);
+            Gameplay["UpgradeRecipePolicy"] = CraftingRecipePolicy.HasExpectedRecipes(DataLoader.CraftingRecipes(Game1.content));
             Gameplay["ChestRecipeShops"] = ChestRecipeShopPolicy.HasExpectedListings(DataLoader.Shops(Game1.content));
-            foreach (var expectedIngredient in CraftingRecipePolicy.ExpectedIngredientPrefixes)
+            foreach (var (recipe, prefix) in CraftingRecipePolicy.ExpectedIngredientPrefixes)
             {
-                var (recipe, prefix) = expectedIngredient;
                 ModuleDiagnostics["UpgradeRecipes." + recipe] = prefix;
             }
             // These modules report through GetValidationStatus; a module that is missing or
@@ -268,8 +266,8 @@ namespace LorvoTix
             // from this Buy action.
             Game1.exitActiveMenu();
             // The tile position is a dummy; only the action and its result decide the outcome.
-            bool answeredQuestion = seedShop.performAction(new[] { "Buy", "General" }, Game1.player, new xTile.Dimensions.Location(0, 0));
-            bool closingDialogue = answeredQuestion && Game1.activeClickableMenu is DialogueBox;
+            bool handled = seedShop.performAction(new[] { "Buy", "General" }, Game1.player, new xTile.Dimensions.Location(0, 0));
+            bool closingDialogue = handled && Game1.activeClickableMenu is DialogueBox;
             Game1.exitActiveMenu();
             return closingDialogue;
         }
