@@ -261,8 +261,8 @@ internal sealed class WillyCompetitionManager {
             .ToArray();
         // Only candidates with no misses who have not played this month count towards the chance.
         // Candidates with misses can still be selected below.
-        int eligibleFriends = candidates.Count(candidate => candidate.MissedOpportunities == 0 && !selected.Contains(candidate.PlayerId) && WillyCompetitionPolicy.GetCandidateWeight(candidate) > 0);
-        double chance = WillyCompetitionPolicy.GetDailyOfferChance(Game1.dayOfMonth, eligibleFriends);
+        int firstOpportunityCandidates = candidates.Count(candidate => candidate.MissedOpportunities == 0 && !selected.Contains(candidate.PlayerId) && WillyCompetitionPolicy.GetCandidateWeight(candidate) > 0);
+        double chance = WillyCompetitionPolicy.GetDailyOfferChance(Game1.dayOfMonth, firstOpportunityCandidates);
         Random random = Utility.CreateDaySaveRandom(9137d, Game1.Date.TotalDays);
         // Players are marked as seen on every return path, so their days-since-seen stays current
         // even on days with no offer.
@@ -354,7 +354,7 @@ internal sealed class WillyCompetitionManager {
             || this.LocalState.Day != Game1.Date.TotalDays
             || e.OldLocation is not FarmHouse
             || e.NewLocation is FarmHouse
-            || Game1.timeOfDay > 1700) {
+            || Game1.timeOfDay > WillyCompetitionPolicy.LatestStartTime) {
             return;
         }
 
@@ -455,7 +455,7 @@ internal sealed class WillyCompetitionManager {
         int panelHeight = (int)Math.Ceiling(size.Y * textScale) + 40;
         (int panelX, int panelY) = WillyCompetitionPolicy.GetChallengeHudPosition(Game1.uiViewport.Width, panelWidth);
         IClickableMenu.drawTextureBox(e.SpriteBatch, Game1.menuTexture, new Rectangle(0, 256, 60, 60), panelX, panelY, panelWidth, panelHeight, Color.White);
-        Utility.drawTextWithShadow(e.SpriteBatch, text, Game1.dialogueFont, new Vector2(panelX + 28, panelY + 20), Game1.textColor, textScale);
+        Utility.drawTextWithShadow(e.SpriteBatch, text, Game1.dialogueFont, new Vector2(panelX + WillyCompetitionPolicy.ChallengeHudHorizontalPadding, panelY + WillyCompetitionPolicy.ChallengeHudVerticalPadding), Game1.textColor, textScale);
     }
 
     /// <summary>
@@ -468,22 +468,22 @@ internal sealed class WillyCompetitionManager {
             return true;
         }
 
-        Farmer? viewer = Game1.getOnlineFarmers()
+        Farmer? competitor = Game1.getOnlineFarmers()
             .FirstOrDefault(player => player.UniqueMultiplayerID == this.LocalState.PlayerId);
         string? viewerLocation = Game1.player.currentLocation?.NameOrUniqueName;
-        string? competitorLocation = viewer?.currentLocation?.NameOrUniqueName;
+        string? competitorLocation = competitor?.currentLocation?.NameOrUniqueName;
         bool sameLocation = !string.IsNullOrEmpty(viewerLocation) && string.Equals(viewerLocation, competitorLocation, StringComparison.Ordinal);
-        if (viewer is null || !WillyCompetitionPolicy.IsSpectatorInRange(
+        if (competitor is null || !WillyCompetitionPolicy.IsSpectatorInRange(
                 sameLocation,
                 Game1.player.TilePoint.X,
                 Game1.player.TilePoint.Y,
-                viewer.TilePoint.X,
-                viewer.TilePoint.Y)) {
+                competitor.TilePoint.X,
+                competitor.TilePoint.Y)) {
             label = "";
             return false;
         }
 
-        label = string.IsNullOrWhiteSpace(viewer.Name) ? "Competitor" : viewer.Name;
+        label = string.IsNullOrWhiteSpace(competitor.Name) ? "Competitor" : competitor.Name;
         return true;
     }
 
@@ -874,7 +874,7 @@ internal sealed class WillyCompetitionManager {
         // Each catch is a stack of 3, but marketValue below is one item's price.
         // GetWillyCatchScore decides the multiplier. The sample check scores 100 plus treasures of
         // 25 and 75 as 300.
-        fish.Stack = 3;
+        fish.Stack = WillyCompetitionPolicy.ChallengeBaitFishCount;
 
         fish.Quality = WillyCompetitionPolicy.GetWillyCatchQuality(fish.QualifiedItemId);
         this.GetWillyEscrow(this.State).Add(fish);
@@ -901,9 +901,9 @@ internal sealed class WillyCompetitionManager {
     }
 
     private void BroadcastWillyCatch(Item fish, bool treasureCaught, bool goldenTreasure) {
-        WillyFishingManager.ShowCompetitionCatch(Game1.getCharacterFromName("Willy")!, fish.QualifiedItemId, 3, treasureCaught, goldenTreasure);
+        WillyFishingManager.ShowCompetitionCatch(Game1.getCharacterFromName("Willy")!, fish.QualifiedItemId, WillyCompetitionPolicy.ChallengeBaitFishCount, treasureCaught, goldenTreasure);
         this.Helper.Multiplayer.SendMessage(
-            new CompetitionMessage { Action = "WillyCatch", Day = this.State.Day, PlayerId = this.State.PlayerId, FishQualifiedItemId = fish.QualifiedItemId, FishCount = 3, TreasureCaught = treasureCaught, GoldenTreasure = goldenTreasure },
+            new CompetitionMessage { Action = "WillyCatch", Day = this.State.Day, PlayerId = this.State.PlayerId, FishQualifiedItemId = fish.QualifiedItemId, FishCount = WillyCompetitionPolicy.ChallengeBaitFishCount, TreasureCaught = treasureCaught, GoldenTreasure = goldenTreasure },
             MessageType, modIDs: new[] { this.Manifest.UniqueID }
         );
     }
@@ -951,13 +951,13 @@ internal sealed class WillyCompetitionManager {
     private void SettleCompetition() {
         this.RefreshPlayerScore();
         bool playerWon = WillyCompetitionPolicy.PlayerWins(this.State.PlayerScore, this.State.WillyScore);
-        long totalRewardValue = this.GetCompetitionCatchValue(this.State);
+        long catchValue = this.GetCompetitionCatchValue(this.State);
         this.SettlementReady = false;
         this.RestoreWilly(returnToShopAfterCompetition: true);
         // A loss ends the run straight away. The result text is built before the escrow is
         // cleared, because it reads TotalRewardValue from State.
         if (!playerWon) {
-            this.State.TotalRewardValue = totalRewardValue;
+            this.State.TotalRewardValue = catchValue;
             this.BroadcastCompetitionResult(false);
             string loseText = GetResultText(this.State, false);
             this.ClearEscrows(this.State, removeInventories: true);
@@ -974,7 +974,7 @@ internal sealed class WillyCompetitionManager {
         // backpack may be full; the prize and catch both wait safely.
         this.State.Phase = PhaseWonPending;
         this.State.GoldPrize = WillyCompetitionPolicy.GetWinnerGoldPrize(this.State.PlayerScore, this.State.WillyScore);
-        this.State.TotalRewardValue = WillyCompetitionPolicy.GetTotalRewardValue(this.State.GoldPrize, totalRewardValue);
+        this.State.TotalRewardValue = WillyCompetitionPolicy.GetTotalRewardValue(this.State.GoldPrize, catchValue);
         this.State.GoldAwarded = false;
         this.SettlementDispatched = false;
         this.SaveState();
@@ -1128,7 +1128,7 @@ internal sealed class WillyCompetitionManager {
             return;
         }
 
-        List<Item> pageItems = inventory.Take(36).ToList();
+        List<Item> pageItems = inventory.Take(WillyCompetitionPolicy.SettlementPageSize).ToList();
         this.WinSettlementCatchItems.UnionWith(pageItems);
         ItemGrabMenu menu = new WinSettlementItemGrabMenu(
             pageItems,
@@ -1505,7 +1505,7 @@ internal sealed class WillyCompetitionManager {
 
     private void SetMissedOpportunityCount(string[] args) {
         // Counts are limited to 0 to 2, matching the clamp used when the counts are read.
-        if (args.Length != 3 || !long.TryParse(args[1], out long playerId) || !int.TryParse(args[2], out int count) || count is < 0 or > 2) {
+        if (args.Length != 3 || !long.TryParse(args[1], out long playerId) || !int.TryParse(args[2], out int count) || count is < 0 or > WillyCompetitionPolicy.MaxMissedOpportunitiesPerMonth) {
             this.Monitor.Log("Usage: tf_willy_competition misses <player ID> <0-2>", LogLevel.Info);
             return;
         }
@@ -1523,7 +1523,7 @@ internal sealed class WillyCompetitionManager {
             counts[playerId] = count;
         }
         WriteMissedOpportunitiesThisMonth(counts);
-        this.Monitor.Log($"Set {player.Name}'s Willy competition misses to {count}/{2} for {Game1.currentSeason} Year {Game1.year}.", LogLevel.Info);
+        this.Monitor.Log($"Set {player.Name}'s Willy competition misses to {count}/{WillyCompetitionPolicy.MaxMissedOpportunitiesPerMonth} for {Game1.currentSeason} Year {Game1.year}.", LogLevel.Info);
     }
 
     /// <summary>
@@ -1565,12 +1565,11 @@ internal sealed class WillyCompetitionManager {
     /// Sends the local state so the host can see what this client believes.
     /// </summary>
     private void SendHost(string action) {
-        CompetitionState state = this.LocalState;
         this.SendHost(new CompetitionMessage {
             Action = action,
             Day = Game1.Date.TotalDays,
             PlayerId = Game1.player.UniqueMultiplayerID,
-            State = state
+            State = this.LocalState
         });
     }
 
@@ -1811,21 +1810,21 @@ internal sealed class WillyCompetitionManager {
             return false;
         }
 
-        int currentTime = 0;
+        int finalStopTime = 0;
         SchedulePathDescription? originalSchedule = null;
         if (willy.Schedule is not null && willy.Schedule.Count > 0) {
             // The schedule entry with the latest time counts as his final stop of the day.
-            KeyValuePair<int, SchedulePathDescription> activeSchedule = willy.Schedule.OrderByDescending(pair => pair.Key).First();
-            currentTime = activeSchedule.Key;
-            originalSchedule = activeSchedule.Value;
+            KeyValuePair<int, SchedulePathDescription> finalStop = willy.Schedule.OrderByDescending(pair => pair.Key).First();
+            finalStopTime = finalStop.Key;
+            originalSchedule = finalStop.Value;
         }
 
         // Once his last scheduled stop has begun, route straight there.
         // Otherwise return him to the shop counter and queue that stop.
-        bool routeToUpcomingSchedule = originalSchedule is not null && currentTime <= Game1.timeOfDay;
-        string routeTargetName = routeToUpcomingSchedule ? originalSchedule!.targetLocationName : WillyShopLocationName;
-        Point routeTargetTile = routeToUpcomingSchedule ? originalSchedule!.targetTile : WillyCounterTile;
-        int finalFacingDirection = routeToUpcomingSchedule ? originalSchedule!.facingDirection : WillyCounterFacingDirection;
+        bool routeToFinalStop = originalSchedule is not null && finalStopTime <= Game1.timeOfDay;
+        string routeTargetName = routeToFinalStop ? originalSchedule!.targetLocationName : WillyShopLocationName;
+        Point routeTargetTile = routeToFinalStop ? originalSchedule!.targetTile : WillyCounterTile;
+        int finalFacingDirection = routeToFinalStop ? originalSchedule!.facingDirection : WillyCounterFacingDirection;
 
         SchedulePathDescription returnRoute;
         try {
@@ -1838,8 +1837,8 @@ internal sealed class WillyCompetitionManager {
                 routeTargetTile.X,
                 routeTargetTile.Y,
                 finalFacingDirection,
-                routeToUpcomingSchedule ? originalSchedule!.endOfRouteBehavior : null,
-                routeToUpcomingSchedule ? originalSchedule!.endOfRouteMessage : null
+                routeToFinalStop ? originalSchedule!.endOfRouteBehavior : null,
+                routeToFinalStop ? originalSchedule!.endOfRouteMessage : null
             );
         }
         catch (Exception exception) {
@@ -1853,7 +1852,7 @@ internal sealed class WillyCompetitionManager {
         willy.faceDirection(WillyCounterFacingDirection);
         // Before that stop starts, his schedule is swapped for a shop-to-stop route keyed to that
         // time, so he still goes there later.
-        if (!routeToUpcomingSchedule && originalSchedule is not null) {
+        if (!routeToFinalStop && originalSchedule is not null) {
             try {
                 SchedulePathDescription upcomingReturnRoute = willy.pathfindToNextScheduleLocation(
                     WillyReturnScheduleKey,
@@ -1867,9 +1866,9 @@ internal sealed class WillyCompetitionManager {
                     originalSchedule.endOfRouteBehavior,
                     originalSchedule.endOfRouteMessage
                 );
-                upcomingReturnRoute.time = currentTime;
+                upcomingReturnRoute.time = finalStopTime;
                 willy.TryLoadSchedule(WillyReturnScheduleKey, new Dictionary<int, SchedulePathDescription> {
-                    [currentTime] = upcomingReturnRoute
+                    [finalStopTime] = upcomingReturnRoute
                 });
                 willy.ignoreScheduleToday = false;
                 willy.followSchedule = true;
@@ -1901,7 +1900,7 @@ internal sealed class WillyCompetitionManager {
 
         PathFindController controller = new(returnRoute.route, willy, beach) {
             finalFacingDirection = finalFacingDirection,
-            endBehaviorFunction = routeToUpcomingSchedule ? GetRouteEndBehavior.Invoke(willy, new object?[] { returnRoute.endOfRouteBehavior, returnRoute.endOfRouteMessage }) as PathFindController.endBehavior : null
+            endBehaviorFunction = routeToFinalStop ? GetRouteEndBehavior.Invoke(willy, new object?[] { returnRoute.endOfRouteBehavior, returnRoute.endOfRouteMessage }) as PathFindController.endBehavior : null
         };
         willy.controller = controller;
         return true;
@@ -1994,7 +1993,7 @@ internal sealed class WillyCompetitionManager {
 
     /// <summary>
     /// Scans the map for dry tiles two apart, each with fishable water seven tiles south, and picks
-    /// the one nearest the map centre. The bounds keep pondY plus 7 and tileX plus 2 inside the
+    /// the one nearest the map centre. The bounds keep tileY plus 7 and tileX plus 2 inside the
     /// map.
     /// </summary>
     private static bool TryFindFishingSpot(GameLocation location, out CompetitionSpot spot) {
@@ -2010,10 +2009,10 @@ internal sealed class WillyCompetitionManager {
 
         // Both standing tiles must be passable dry ground, with fishable water
         // seven tiles south of each.
-        for (int pondY = 1; pondY < height - 9; pondY++) {
+        for (int tileY = 1; tileY < height - 9; tileY++) {
             for (int tileX = 1; tileX < width - 3; tileX++) {
-                Point willyTile = new(tileX, pondY);
-                Point playerTile = new(tileX + 2, pondY);
+                Point willyTile = new(tileX, tileY);
+                Point playerTile = new(tileX + 2, tileY);
                 Vector2 willyVector = new(willyTile.X, willyTile.Y);
                 Vector2 playerVector = new(playerTile.X, playerTile.Y);
                 if (!location.isTilePassable(willyVector) || !location.isTilePassable(playerVector)
@@ -2021,8 +2020,8 @@ internal sealed class WillyCompetitionManager {
                     continue;
                 }
 
-                Point bobberTile = new(tileX, pondY + 7);
-                Point playerBobberTile = new(tileX + 2, pondY + 7);
+                Point bobberTile = new(tileX, tileY + 7);
+                Point playerBobberTile = new(tileX + 2, tileY + 7);
                 if (!location.isTileFishable(bobberTile.X, bobberTile.Y) || !location.isTileFishable(playerBobberTile.X, playerBobberTile.Y)) {
                     continue;
                 }
@@ -2104,7 +2103,7 @@ internal sealed class WillyCompetitionManager {
             Dictionary<long, int>? missed = JsonSerializer.Deserialize<Dictionary<long, int>>(value);
             return missed?
                 .Where(pair => pair.Key != 0)
-                .ToDictionary(pair => pair.Key, pair => Math.Clamp(pair.Value, 0, 2))
+                .ToDictionary(pair => pair.Key, pair => Math.Clamp(pair.Value, 0, WillyCompetitionPolicy.MaxMissedOpportunitiesPerMonth))
                 ?? new();
         }
         catch {
@@ -2133,11 +2132,11 @@ internal sealed class WillyCompetitionManager {
             return;
         }
 
-        Dictionary<long, int> value = ReadMissedOpportunitiesThisMonth();
+        Dictionary<long, int> missed = ReadMissedOpportunitiesThisMonth();
         WriteMissedOpportunitiesThisMonth(new());
         Game1.MasterPlayer.modData[MissedOpportunityRepairKey] = "true";
-        if (value.Count > 0) {
-            Instance?.Monitor.Log($"Cleared {value.Count} legacy Willy competition miss counter(s) which may have been recorded before an invitation was visible.", LogLevel.Info);
+        if (missed.Count > 0) {
+            Instance?.Monitor.Log($"Cleared {missed.Count} legacy Willy competition miss counter(s) which may have been recorded before an invitation was visible.", LogLevel.Info);
         }
     }
 
@@ -2147,7 +2146,7 @@ internal sealed class WillyCompetitionManager {
             .Where(IsEligiblePlayer)
             .Where(player => !string.IsNullOrWhiteSpace(player.Name))
             .OrderBy(player => player.Name, StringComparer.OrdinalIgnoreCase)
-            .Select(player => $"{player.Name}={missed.GetValueOrDefault(player.UniqueMultiplayerID)}/{2}")
+            .Select(player => $"{player.Name}={missed.GetValueOrDefault(player.UniqueMultiplayerID)}/{WillyCompetitionPolicy.MaxMissedOpportunitiesPerMonth}")
             .ToArray();
         return entries.Length == 0
             ? "No claimed farmers have Willy competition miss counters this month."
