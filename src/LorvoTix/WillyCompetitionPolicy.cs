@@ -155,7 +155,7 @@ internal static class WillyCompetitionPolicy
     {
         // The porch wait is 120 minutes but never runs past 17:00, so a request at 16:00 (minute
         // 960) must be answered by minute 1020.
-        return Math.Min(ToMinute(1700), currentMinute + PorchWaitMinutes);
+        return Math.Min(ToMinute(LatestStartTime), currentMinute + PorchWaitMinutes);
     }
 
     public static int GetEndMinute(int startMinute)

@@ -44,7 +44,7 @@ internal sealed class WillyFishingManager
             && WillyFishingPolicy.GetAddedDistance(15) == 4,
         ["NativeCatchTiming"] = WillyFishingPolicy.GetMaximumBiteRoll(15) == 6250
             && WillyFishingPolicy.GetWillyBiteDelay(600, isFirstCast: false) == 650f
-            && Math.Abs(0f) < 0.01f
+            && Math.Abs(WillyFishingPolicy.CastVisualOffsetPixels) < 0.01f
             && !WillyFishingPolicy.TryGetFishFlightProgress(0.05f, 1, out _)
             && WillyFishingPolicy.TryGetFishFlightProgress(1f, 2, out float finalFishProgress)
             && finalFishProgress == 1f
@@ -188,15 +188,15 @@ internal sealed class WillyFishingManager
     /// exact name, and the animation must be playing.
     /// </summary>
     private static bool IsFishingWilly(NPC npc) =>
-        string.Equals(npc.Name, "Willy", StringComparison.Ordinal)
-        && string.Equals(npc.endOfRouteBehaviorName.Value, "dick_fish", StringComparison.Ordinal)
+        string.Equals(npc.Name, WillyFishingPolicy.NpcName, StringComparison.Ordinal)
+        && string.Equals(npc.endOfRouteBehaviorName.Value, WillyFishingPolicy.FishingBehavior, StringComparison.Ordinal)
         && npc.doingEndOfRouteAnimation.Value;
 
     private static void StartWait(FishingState state)
     {
         int maximumBiteRoll = WillyFishingPolicy.GetMaximumBiteRoll(GetCastingLevel());
         // Random.Next excludes its upper bound. At casting level 15 the roll falls in 600 to 6249.
-        int biteRoll = Game1.random.Next(600, maximumBiteRoll);
+        int biteRoll = Game1.random.Next(WillyFishingPolicy.NativeMinimumBiteRollMilliseconds, maximumBiteRoll);
         state.WaitRemaining = WillyFishingPolicy.GetWillyBiteDelay(biteRoll, state.FirstCast);
         // The first-cast flag is consumed here, so only the first wait after activation uses the
         // first-cast delay.
@@ -229,7 +229,7 @@ internal sealed class WillyFishingManager
         state.CurrentCatch = state.PendingCatches.Dequeue();
         // The display runs 5833.3335 ms of bite buildup followed by 1000 ms of fish flight,
         // 6833.3335 ms in total.
-        state.CatchDisplayRemaining = 6833.3335f;
+        state.CatchDisplayRemaining = WillyFishingPolicy.CatchAnimationMilliseconds;
         state.Catches++;
         GameLocation? location = willy.currentLocation;
         // The sound plays only when Willy is on screen or within a 128-pixel margin of it.
@@ -324,13 +324,13 @@ internal sealed class WillyFishingManager
 
         // Above 1000 ms remaining is the bite buildup, where the rod tip and bobber shake. The
         // last second is the fish flight.
-        if (remainingMilliseconds > 1000f)
+        if (remainingMilliseconds > WillyFishingPolicy.CatchPullMilliseconds)
         {
-            float waitRemaining = remainingMilliseconds - 1000f;
+            float waitRemaining = remainingMilliseconds - WillyFishingPolicy.CatchPullMilliseconds;
             // Buildup goes from 0 at 6833 ms remaining to 1 at 1000 ms remaining. Sin of buildup
             // times 8π gives four full shake cycles.
             float buildup = 1f - Microsoft.Xna.Framework.MathHelper.Clamp(
-                waitRemaining / 5833.3335f,
+                waitRemaining / WillyFishingPolicy.PerfectCatchMilliseconds,
                 0f,
                 1f);
             float shake = MathF.Sin(buildup * MathF.PI * 8f);
@@ -351,7 +351,7 @@ internal sealed class WillyFishingManager
         // Flight progress goes from 0 to 1 over the final 1000 ms. The rod tip lifts by up to 12
         // pixels at the midpoint.
         float flightProgress = 1f - Microsoft.Xna.Framework.MathHelper.Clamp(
-            remainingMilliseconds / 1000f,
+            remainingMilliseconds / WillyFishingPolicy.CatchPullMilliseconds,
             0f,
             1f);
         Microsoft.Xna.Framework.Vector2 animatedReelTip = reelTip
@@ -410,7 +410,7 @@ internal sealed class WillyFishingManager
         float remainingMilliseconds,
         bool goldenTreasure)
     {
-        const float treasureAnimationTime = 2000f;
+        const float treasureAnimationTime = WillyFishingPolicy.TreasureIndicatorMilliseconds;
         // The treasure shows only during the last 2000 ms, which covers the whole flight and the
         // second before it.
         if (remainingMilliseconds > treasureAnimationTime)
@@ -432,7 +432,7 @@ internal sealed class WillyFishingManager
         var centerY = (float)willy.StandingPixel.Y;
         var position = new Microsoft.Xna.Framework.Vector2(
             centerX,
-            centerY - 224f - (MathF.Sin(progress * MathF.PI) * 8f));
+            centerY - WillyFishingPolicy.TreasureIndicatorHeightPixels - (MathF.Sin(progress * MathF.PI) * WillyFishingPolicy.TreasureIndicatorBobPixels));
         Microsoft.Xna.Framework.Vector2 localPosition = Game1.GlobalToLocal(Game1.viewport, position);
         // The chest fades in over the first quarter of its 2000 ms, which is 500 ms.
         float indicatorAlpha = Math.Min(1f, progress * 4f) * alpha;
